@@ -1,0 +1,12 @@
+using eldeDor.Data;
+using System.Runtime.Versioning;
+
+namespace eldeDor.Ui
+{
+    internal enum BookmarkOutcome { Cancel, Save, Remove }
+
+    /// <summary>
+    /// Carries the chosen outcome together with the dialog's field values.
+    /// </summary>
+    internal readonly record struct BookmarkAnswer(BookmarkOutcome Outcome, string Title, string Url, string FolderId);
+}
