@@ -1,5 +1,4 @@
 using eldeDor.App;
-using eldeDor.Core;
 using System.Runtime.Versioning;
 
 namespace eldeDor

@@ -44,11 +44,12 @@ internal sealed class HistoryStore
                 _byUrl[entry.Url] = entry;
         }
 
-        // Runs before the timer exists; MarkDirty tolerates the null timer, and the migrated
-        // entries wait for the first later MarkDirty or FlushNow to be written.
+        // Runs before the timer exists; MarkDirty tolerates the null timer, so the timer is armed
+        // below when the migration left entries to write.
         MigrateFromVault();
         // Created disarmed; MarkDirty arms it, so no write happens until something changes.
         _flushTimer = new Timer(_ => Flush(), null, Timeout.Infinite, Timeout.Infinite);
+        if (_dirty) _flushTimer.Change(FlushDelayMs, Timeout.Infinite);
     }
 
     /// <summary>

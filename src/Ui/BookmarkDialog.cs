@@ -1,10 +1,7 @@
-using eldeDor.Data;
 using System.Runtime.Versioning;
 
 namespace eldeDor.Ui
 {
-    internal enum BookmarkOutcome { Cancel, Save, Remove }
-
     /// <summary>
     /// Carries the chosen outcome together with the dialog's field values.
     /// </summary>

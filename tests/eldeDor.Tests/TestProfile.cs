@@ -1,0 +1,38 @@
+using System.Runtime.CompilerServices;
+using eldeDor.App;
+using eldeDor.Storage;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace eldeDor.Tests;
+
+/// <summary>
+/// Points the profile at a fresh temporary folder before any store or AppInfo member is touched,
+/// and leaves there a vault in the older format, as an earlier build would have.
+/// </summary>
+internal static class TestProfile
+{
+    internal static readonly string Root = Path.Combine(Path.GetTempPath(), "eldeDor-tests-" + Guid.NewGuid().ToString("N"));
+
+    [ModuleInitializer]
+    internal static void Initialize()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+        ProtectedJsonFile.Save(AppInfo.VaultPath, new VaultData
+        {
+            LegacyLastLocation = "https://legacy.example/last",
+            LegacyWinX = 10, LegacyWinY = 20, LegacyWinW = 800, LegacyWinH = 600,
+            LegacyWindowState = FormWindowState.Maximized,
+            LegacyHistory = ["https://legacy.example/one", "https://legacy.example/two"],
+        });
+    }
+
+    /// <summary>Waits for a store's debounced write to reach its file.</summary>
+    internal static void WaitFor(Func<bool> done)
+    {
+        for (var i = 0; i < 100 && !done(); i++)
+            Thread.Sleep(100);
+        Assert.True(done());
+    }
+}
