@@ -3,8 +3,6 @@ using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using CefSharp;
-using CefSharp.SchemeHandler;
 using eldeDor.Storage;
 
 namespace eldeDor.Passwords;
@@ -15,6 +13,9 @@ namespace eldeDor.Passwords;
 /// </summary>
 internal sealed record PasswordService(string Host, string ApiBase)
 {
+	/// <summary>ELDEDOR_PASSWORDMAP_API, when set, points every listed server at another API base, such as a local stand-in.</summary>
+	internal string ApiBase { get; } = Environment.GetEnvironmentVariable("ELDEDOR_PASSWORDMAP_API") is { Length: > 0 } api ? api : ApiBase;
+
 	/// <summary>
 	/// Host must be a bare host name, because the scheme is prepended here.
 	/// </summary>
