@@ -7,6 +7,40 @@ internal enum HighDpiMode { DpiUnaware, SystemAware, PerMonitor, PerMonitorV2, D
 
 internal static class Compat
 {
+    extension(Environment)
+    {
+        /// <summary>Milliseconds on a monotonic clock, which does not wrap as TickCount does.</summary>
+        internal static long TickCount64 => System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000);
+    }
+
+    extension(Path)
+    {
+        /// <summary>A path that names one place whatever the current directory and drive: C:\x or \\server\x on Windows, /x elsewhere.</summary>
+        internal static bool IsPathFullyQualified(string path) =>
+            Path.DirectorySeparatorChar == '/'
+                ? path.StartsWith("/", StringComparison.Ordinal)
+                : path.Length >= 3 && path[1] == ':' && path[2] is '\\' or '/' || path.StartsWith(@"\\", StringComparison.Ordinal) || path.StartsWith("//", StringComparison.Ordinal);
+    }
+
+    extension<TKey, TValue>(System.Runtime.CompilerServices.ConditionalWeakTable<TKey, TValue> table) where TKey : class where TValue : class
+    {
+        internal bool TryAdd(TKey key, TValue value)
+        {
+            lock (table)
+            {
+                if (table.TryGetValue(key, out _)) return false;
+                table.Add(key, value);
+                return true;
+            }
+        }
+
+        /// <summary>net48 and Mono both have Clear, but net48's reference assemblies do not show it.</summary>
+        internal void Clear() =>
+            typeof(System.Runtime.CompilerServices.ConditionalWeakTable<TKey, TValue>)
+                .GetMethod("Clear", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)!
+                .Invoke(table, null);
+    }
+
     extension(Application)
     {
         /// <summary>net48 reads DPI awareness from app.config and the manifest, so nothing is set at run time.</summary>

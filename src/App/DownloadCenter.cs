@@ -90,8 +90,9 @@ internal static partial class DownloadCenter
     /// </summary>
     internal static void Observe(DownloadItem item, IDownloadItemCallback? callback, bool isPrivate)
     {
-        // Private-window downloads are never recorded or persisted.
-        if (isPrivate || item is null || !item.IsValid)
+        // Private-window downloads are never recorded or persisted, but a declined one is still
+        // cancelled below.
+        if (item is null || !item.IsValid)
         {
             return;
         }
@@ -110,7 +111,7 @@ internal static partial class DownloadCenter
                     cancel = true;
                 }
             }
-            else
+            else if (!isPrivate)
             {
                 if (!ByCefId.TryGetValue(item.Id, out string? id))
                 {

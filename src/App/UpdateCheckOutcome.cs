@@ -6,11 +6,11 @@ namespace eldeDor.App;
 internal enum UpdateCheckOutcome
 {
     UpToDate,
-    Ready,
-    ReadyButDeclined,
+    UpdateStaged,
+    UpdateDeclined,
     ApplyFailed,
     AlreadyChecking,
-    UpdaterMissing,
+    Unavailable,
     Refused,
     Failed,
     HostWouldNotStop,

@@ -600,3 +600,9 @@ internal sealed class StagedUpdate
     [System.Text.Json.Serialization.JsonPropertyName("declined")]
     public bool Declined { get; set; }
 }
+
+/// <summary>Reads the staging marker without reflection.</summary>
+[System.Text.Json.Serialization.JsonSerializable(typeof(StagedUpdate))]
+internal sealed partial class StagedUpdateJson : System.Text.Json.Serialization.JsonSerializerContext
+{
+}

@@ -17,7 +17,7 @@ internal static class Shortcuts
         // In fullscreen, Esc maps to Stop; the browser keeps it so that a page cannot trap the
         // user.
         return fullScreen
-            ? action is ShortcutAction.Stop or ShortcutAction.FullScreen or ShortcutAction.ExitFullScreen
+            ? action is ShortcutAction.Stop or ShortcutAction.FullScreen or ShortcutAction.Borderless
             : action is ShortcutAction.NewTab or ShortcutAction.CloseTab or ShortcutAction.ReopenClosedTab
                 or ShortcutAction.NewWindow or ShortcutAction.NewPrivateWindow
                 or ShortcutAction.NextTab or ShortcutAction.PrevTab;
@@ -69,9 +69,9 @@ internal static class Shortcuts
             return key switch
             {
                 Keys.Escape => ShortcutAction.Stop,
-                Keys.F3 => shift ? ShortcutAction.FindPrevious : ShortcutAction.FindNext,
+                Keys.F3 => shift ? ShortcutAction.FindPrev : ShortcutAction.FindNext,
                 Keys.F5 => shift ? ShortcutAction.HardReload : ShortcutAction.Reload,
-                Keys.F11 => shift ? ShortcutAction.ExitFullScreen : ShortcutAction.FullScreen,
+                Keys.F11 => shift ? ShortcutAction.Borderless : ShortcutAction.FullScreen,
                 Keys.F12 => ShortcutAction.DevTools,
                 Keys.BrowserBack => ShortcutAction.Back,
                 Keys.BrowserForward => ShortcutAction.Forward,

@@ -79,7 +79,7 @@ internal sealed class AppContextMenuHandler : ContextMenuHandler
             switch (commandId)
             {
                 case OpenLinkInNewTab:
-                    source.Host?.Post(() => source.Host?.OpenInNewTab(url, openInBackground: false, source: source));
+                    source.Host?.Post(() => source.Host?.OpenInNewTab(url, foreground: false, opener: source));
                     return true;
                 case OpenLinkInNewWindow:
                     source.Host?.Post(() => source.Host?.OpenInNewWindow(url));

@@ -24,9 +24,11 @@ internal sealed class AppDisplayHandler : DisplayHandler
         // No icon is fetched, cached, or tied to a site a private tab goes through.
         if (_tab.IsPrivate) return;
 
-        // Logged before fetching so the count shows even when the fetch finds nothing.
-        App.Diagnostics.Step($"favicon: urls x{urls?.Count ?? 0} for {_tab.Url}");
-        FaviconFetcher.Fetch(browser, _tab.Url, urls);
+        // A popup shares its opener's handlers, so the icon belongs to the tab the browser
+        // resolves to. Logged before fetching so the count shows even when the fetch finds nothing.
+        var tab = BrowserTab.Resolve(browser, _tab);
+        App.Diagnostics.Step($"favicon: urls x{urls?.Count ?? 0} for {tab.Url}");
+        FaviconFetcher.Fetch(browser, tab.Url, urls);
     }
 
     protected override void OnFullscreenModeChange(IWebBrowser chromiumWebBrowser, IBrowser browser, bool fullscreen)

@@ -79,13 +79,12 @@ internal sealed class AppRequestHandler : IRequestHandler
 
         switch (targetDisposition)
         {
-            // The foreground and background cases pass openInBackground swapped against their
-            // names; change both together with the host's meaning.
+            // A foreground tab is selected at once; a background tab opens beside its opener.
             case WindowOpenDisposition.NewForegroundTab:
-                source.Host?.Post(() => source.Host?.OpenInNewTab(targetUrl, openInBackground: true, source: source));
+                source.Host?.Post(() => source.Host?.OpenInNewTab(targetUrl, foreground: true, opener: source));
                 return true;
             case WindowOpenDisposition.NewBackgroundTab:
-                source.Host?.Post(() => source.Host?.OpenInNewTab(targetUrl, openInBackground: false, source: source));
+                source.Host?.Post(() => source.Host?.OpenInNewTab(targetUrl, foreground: false, opener: source));
                 return true;
             case WindowOpenDisposition.NewWindow:
             case WindowOpenDisposition.NewPopup:
