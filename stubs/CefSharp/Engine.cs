@@ -448,8 +448,9 @@ var window = this, self = this;
   function join(a) { return Array.prototype.map.call(a, function (x) { return typeof x === 'string' ? x : String(x); }).join(' '); }
   window.console = { log: function () { h.Console(1, join(arguments)); }, info: function () { h.Console(1, join(arguments)); },
     debug: function () { h.Console(0, join(arguments)); }, warn: function () { h.Console(2, join(arguments)); }, error: function () { h.Console(3, join(arguments)); } };
-  var root = { requestFullscreen: function () { h.Fullscreen(true); } };
-  window.document = { documentElement: root, body: root, exitFullscreen: function () { h.Fullscreen(false); } };
+  var root = { requestFullscreen: function () { window.document.fullscreenElement = root; h.Fullscreen(true); } };
+  window.document = { documentElement: root, body: root, fullscreenElement: null,
+    exitFullscreen: function () { window.document.fullscreenElement = null; h.Fullscreen(false); } };
   Object.defineProperty(window.document, 'title', { get: function () { return h.Title; }, set: function (v) { h.SetTitle(String(v)); } });
   window.location = { assign: function (u) { h.Navigate(String(u)); }, replace: function (u) { h.Navigate(String(u)); }, reload: function () { h.Navigate(h.Url); } };
   Object.defineProperty(window.location, 'href', { get: function () { return h.Url; }, set: function (v) { h.Navigate(String(v)); } });

@@ -166,18 +166,26 @@ namespace CefSharp.Internals
         public bool IsBrowserInitialized => Engine is not null;
         public abstract IWebBrowser WebBrowser { get; }
 
+        private string _address;
+
         internal void Start(Engine engine, string address)
         {
-            Engine = engine;
+            _address ??= address;
             Cef.Post(() =>
             {
+                Engine = engine;
                 IsBrowserInitializedChanged?.Invoke(this, EventArgs.Empty);
                 WebBrowser.LifeSpanHandler?.OnAfterCreated(WebBrowser, engine);
-                engine.Navigate(address, false, true);
+                engine.Navigate(_address, false, true);
             });
         }
 
-        public void LoadUrl(string url) => Engine?.LoadUrl(url);
+        /// <summary>Before the browser exists the address is kept, and loaded once it does.</summary>
+        public void LoadUrl(string url)
+        {
+            if (Engine is { } engine) engine.LoadUrl(url);
+            else _address = url;
+        }
 
         void IEngineView.RaiseAddressChanged(AddressChangedEventArgs e) => AddressChanged?.Invoke(this, e);
         void IEngineView.RaiseTitleChanged(TitleChangedEventArgs e) => TitleChanged?.Invoke(this, e);
@@ -197,7 +205,9 @@ namespace CefSharp.Internals
         private void Relayout()
         {
             if (Engine is null || IsDisposed) return;
-            using (var g = CreateGraphics()) _pieces = Painter.Layout(g, Engine, ClientSize.Width, Font);
+            using (var g = IsHandleCreated ? CreateGraphics() : Graphics.FromHwnd(IntPtr.Zero)) _pieces = Painter.Layout(g, Engine, Math.Max(ClientSize.Width, 320), Font);
+            // The text shown, for assistive tools and for anyone reading the view from code.
+            Text = string.Concat(_pieces.Select(p => p.Text));
             foreach (var field in _fields) { Controls.Remove(field); field.Dispose(); }
             _fields.Clear();
             foreach (var piece in _pieces.Where(p => p.Field is not null))

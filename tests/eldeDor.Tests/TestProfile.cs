@@ -20,6 +20,7 @@ internal static class TestProfile
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("ELDEDOR_PASSWORDMAP_API", PasswordMapServer.Api);
+        eldeDor.Browser.CefBootstrap.Initialize();
         ProtectedJsonFile.Save(AppInfo.VaultPath, new VaultData
         {
             LegacyLastLocation = "https://legacy.example/last",
