@@ -7,6 +7,45 @@ internal enum HighDpiMode { DpiUnaware, SystemAware, PerMonitor, PerMonitorV2, D
 
 internal static class Compat
 {
+    extension(TextBox box)
+    {
+        /// <summary>A hint shown in the box while it is empty: a grey label laid over it that passes clicks on.</summary>
+        internal string PlaceholderText
+        {
+            get => Hints.TryGetValue(box, out var hint) ? hint.Text : "";
+            set => Hints.GetValue(box, NewHint).Text = value;
+        }
+    }
+
+    extension(Icon)
+    {
+        /// <summary>The file's icon at a size, or null when it has none.</summary>
+        internal static Icon? ExtractIcon(string filePath, int id, int size) =>
+            Icon.ExtractAssociatedIcon(filePath) is { } icon ? new Icon(icon, size, size) : null;
+    }
+
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TextBox, Label> Hints = new();
+
+    private static Label NewHint(TextBox box)
+    {
+        var hint = new Label { Dock = DockStyle.Fill, AutoSize = false, Cursor = Cursors.IBeam, UseMnemonic = false };
+        void Sync()
+        {
+            hint.Visible = box.TextLength == 0;
+            hint.Font = box.Font;
+            hint.BackColor = box.BackColor;
+            hint.ForeColor = Color.FromArgb((box.ForeColor.R + box.BackColor.R) / 2, (box.ForeColor.G + box.BackColor.G) / 2, (box.ForeColor.B + box.BackColor.B) / 2);
+        }
+        hint.Click += (_, _) => box.Focus();
+        box.TextChanged += (_, _) => Sync();
+        box.BackColorChanged += (_, _) => Sync();
+        box.ForeColorChanged += (_, _) => Sync();
+        box.FontChanged += (_, _) => Sync();
+        box.Controls.Add(hint);
+        Sync();
+        return hint;
+    }
+
     extension(Environment)
     {
         /// <summary>Milliseconds on a monotonic clock, which does not wrap as TickCount does.</summary>

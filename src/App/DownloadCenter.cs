@@ -470,8 +470,8 @@ internal static partial class DownloadCenter
         try
         {
             // With the file present, Explorer opens its folder with the file selected. The path is
-            // quoted so spaces survive.
-            if (File.Exists(path))
+            // quoted so spaces survive. Without Explorer the folder is opened below.
+            if (File.Exists(path) && Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
                 var psi = new ProcessStartInfo
                 {

@@ -79,9 +79,17 @@ internal static class Workspaces
     /// </remarks>
     internal static void Activate(IntPtr window){
         if (window == IntPtr.Zero) return;
+        // Without user32 (X11) the form itself is restored and brought forward.
+        try { if (IsIconic(window)) ShowWindow(window, SW_RESTORE); }
+        catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException)
+        {
+            if (Control.FromHandle(window) is not Form form) return;
+            if (form.WindowState == FormWindowState.Minimized) form.WindowState = FormWindowState.Normal;
+            form.Activate();
+            return;
+        }
         // A minimised window is restored first, because bringing it forward alone would leave it
         // minimised.
-        if (IsIconic(window)) ShowWindow(window, SW_RESTORE);
         if (SetForegroundWindow(window)) return;
         // This is a thread ID, despite the name. Passing null for the process pointer asks for the
         // thread only.

@@ -135,10 +135,29 @@ internal static class AppLinks
     // Returns null on any failure, including a value longer than the 1024-character buffer.
     var buffer = new char[1024];
     var length = (uint)buffer.Length;
-    if (AssocQueryStringW(AssocFIsProtocol, what, scheme, null, buffer, ref length) != 0) return null;
+    try { if (AssocQueryStringW(AssocFIsProtocol, what, scheme, null, buffer, ref length) != 0) return null; }
+    catch (DllNotFoundException) { return XdgHandler(scheme); }
     // The text ends at its NUL; without one the whole buffer is taken.
     var end = Array.IndexOf(buffer, '\0');
     return new string(buffer, 0, end < 0 ? buffer.Length : end).Trim();
+  }
+
+  /// <summary>
+  /// Without shlwapi (Linux) the desktop's handler registry answers: xdg-mime names the application's
+  /// desktop entry, or nothing when no application takes the scheme.
+  /// </summary>
+  static string? XdgHandler(string scheme)
+  {
+    try
+    {
+      var psi = new ProcessStartInfo("xdg-mime") { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
+      foreach (var arg in new[] { "query", "default", "x-scheme-handler/" + scheme }) psi.ArgumentList.Add(arg);
+      using var process = Process.Start(psi)!;
+      var entry = process.StandardOutput.ReadToEnd().Trim();
+      process.WaitForExit();
+      return entry.Length == 0 ? null : entry.EndsWith(".desktop", StringComparison.OrdinalIgnoreCase) ? entry[..^8] : entry;
+    }
+    catch (Win32Exception) { return null; }
   }
 
   /// <summary>Schemes the engine serves itself, never passed to the operating system.</summary>

@@ -210,12 +210,6 @@ internal sealed class ConsoleWindow : Ui.BorderlessForm
         Apply();
     }
 
-    protected override void OnDpiChanged(DpiChangedEventArgs e)
-    {
-        base.OnDpiChanged(e);
-        Apply();
-    }
-
     // Sizes are recomputed from design pixels in Apply, so the default scaling is declined.
     protected override bool OnGetDpiScaledSize(int deviceDpiOld, int deviceDpiNew, ref Size desiredSize) => false;
 

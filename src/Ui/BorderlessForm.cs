@@ -91,13 +91,6 @@ internal class BorderlessForm : Form
 	}
 
 	/// <inheritdoc />
-	protected override void OnDpiChanged(DpiChangedEventArgs e)
-	{
-		base.OnDpiChanged(e);
-		ApplyFramePadding();
-	}
-
-	/// <inheritdoc />
 	protected override bool OnGetDpiScaledSize(int deviceDpiOld, int deviceDpiNew, ref Size desiredSize) => false;
 
 	/// <summary>Sets the padding that keeps the content clear of the frame line, or of the screen edge while maximized.</summary>
@@ -115,8 +108,11 @@ internal class BorderlessForm : Form
 		{
 			// A maximized window with no caption overhangs the screen by its sizing frame plus
 			// padded border; padding by the same amounts keeps the content on screen.
-			uint dpi = (uint)DeviceDpi; int padded = GetSystemMetricsForDpi(SM_CXPADDEDBORDER, dpi);
-			int x = GetSystemMetricsForDpi(SM_CXSIZEFRAME, dpi) + padded, y = GetSystemMetricsForDpi(SM_CYSIZEFRAME, dpi) + padded;
+			// Without user32 (X11) a maximized window does not overhang the screen, so nothing is padded.
+			uint dpi = (uint)Dpi.Px(this, 96); int padded = 0, x = 0, y = 0;
+			try { padded = GetSystemMetricsForDpi(SM_CXPADDEDBORDER, dpi);
+			x = GetSystemMetricsForDpi(SM_CXSIZEFRAME, dpi) + padded; y = GetSystemMetricsForDpi(SM_CYSIZEFRAME, dpi) + padded; }
+			catch (DllNotFoundException) { } catch (EntryPointNotFoundException) { }
 			Padding = new Padding(x, y, x, y);
 		}
 		else Padding = new Padding(FrameBorder);
@@ -130,15 +126,15 @@ internal class BorderlessForm : Form
 			case WM_NCCALCSIZE:
 				// A nonzero wParam asks for the client area; answering zero without calling the
 				// default makes the client cover the whole window.
-				if (m.WParam != 0)
+				if (m.WParam != IntPtr.Zero)
 				{
-					m.Result = 0; return;
+					m.Result = IntPtr.Zero; return;
 				}
 				break;
 			case WM_NCHITTEST:
 				// The message is answered here and never reaches the default procedure, so only
 				// HitTest decides resize and drag regions.
-				m.Result = HitTest(m.LParam); return;
+				m.Result = (IntPtr)HitTest(m.LParam); return;
 		}
 		base.WndProc(ref m);
 	}
@@ -146,7 +142,7 @@ internal class BorderlessForm : Form
 	/// <summary>Decides which part of the window a screen point falls on.</summary>
 	/// <param name="lParam">The screen coordinates out of an NCHITTEST message.</param>
 	/// <returns>One of the NCHITTEST constants.</returns>
-	IntPtr HitTest(IntPtr lParam)
+	int HitTest(IntPtr lParam)
 	{
 		// The screen coordinates are packed as signed 16-bit values; casting to short keeps
 		// negative positions on monitors left of or above the primary one.

@@ -249,7 +249,7 @@ internal sealed class BrowserTab : IDisposable
         Host?.Post(() => Host?.OnTabChanged(this));
     }
 
-    internal void Reload(bool hard = false) => Core?.Reload(hard);
+    internal void Reload(bool ignoreCache = false) => Core?.Reload(ignoreCache);
     internal void Stop() => Core?.StopLoad();
 
     // The page itself leaves its fullscreen; the browser is only asked to run the call.

@@ -889,7 +889,8 @@ internal sealed partial class MainWindow
         return new WindowSession
         {
             Tabs = _tabs.Select(t => t.Url).Where(u => !UrlHelper.IsBlank(u)).ToList(),
-            ActiveTab = Math.Max(0, _active),
+            // Counted among the kept tabs: each blank tab before the active one is left out.
+            ActiveTab = Math.Max(0, _active - _tabs.Take(Math.Max(0, _active)).Count(t => UrlHelper.IsBlank(t.Url))),
             X = frame.X, Y = frame.Y, W = frame.Width, H = frame.Height,
             State = RestoresMaximized ? FormWindowState.Maximized : FormWindowState.Normal,
         };

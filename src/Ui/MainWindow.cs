@@ -325,13 +325,6 @@ internal sealed partial class MainWindow : BorderlessForm, ITabHost
         ApplyDpi();
     }
 
-    protected override void OnDpiChanged(DpiChangedEventArgs e)
-    {
-        base.OnDpiChanged(e);
-        ApplyDpi();
-        PerformLayout();   // the toolbar is docked off heights known only now
-    }
-
     // ---- fullscreen and borderless -----------------------------------
 
     private bool Bare => _fullScreen || _borderless;

@@ -36,6 +36,19 @@ namespace eldeDor.Ui
         [DllImport("user32.dll")]
         private static extern uint GetClipboardSequenceNumber();
 
+        // The secret last put there, for systems without a clipboard sequence number.
+        static string? _text;
+
+        // Without user32 (X11) there is no sequence number: our own text still standing there is
+        // what counts as unchanged.
+        static uint Sequence()
+        {
+            try { return GetClipboardSequenceNumber(); }
+            catch (DllNotFoundException) { }
+            catch (EntryPointNotFoundException) { }
+            return _text is not null && Clipboard.ContainsText() && Clipboard.GetText() == _text ? 1u : 0u;
+        }
+
         // Returns false when something else had the clipboard open.
         internal static bool Copy(string text, bool secret, Copied? what = null)
         {
@@ -68,7 +81,8 @@ namespace eldeDor.Ui
             if (!secret) return true;   // a username isn't something to get rid of
             // Read after our own write. Any later copy changes it, which is how ClearIfOurs leaves
             // that copy alone.
-            _ours = GetClipboardSequenceNumber();
+            _text = text;
+            _ours = Sequence();
             _timer!.Stop();
             _timer.Start();
             return true;
@@ -111,12 +125,13 @@ namespace eldeDor.Ui
             if (_ours == 0) return;
             try
             {
-                if (GetClipboardSequenceNumber() == _ours)
+                if (Sequence() == _ours)
                     Clipboard.Clear();
             }
             catch (System.Runtime.InteropServices.ExternalException) { }
             // Reset even when the clear failed, so it is never retried later.
             _ours = 0;
+            _text = null;
         }
     }
 }

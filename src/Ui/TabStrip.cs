@@ -604,7 +604,7 @@ internal sealed class TabStrip : Control, IMessageFilter
     // Bounds query for drag integration
     internal Rectangle TabSlotBounds(int index) => TabBounds(index);
 
-    internal int SlotAt(int x, bool inserting)
+    internal int SlotAt(int x, bool insertion = false)
     {
         int width = TabWidth();
         if (width <= 0) return 0;
@@ -613,7 +613,7 @@ internal sealed class TabStrip : Control, IMessageFilter
         int local = Math.Max(0, x - TabsLeft + ScrollOffset());
         // Inserting rounds to the nearest gap between tabs, 0 to Count; otherwise it picks the tab
         // under x, 0 to Count - 1.
-        return inserting
+        return insertion
             ? Math.Clamp((local + width / 2) / width, 0, _items.Count)
             : Math.Clamp(local / width, 0, Math.Max(0, _items.Count - 1));
     }

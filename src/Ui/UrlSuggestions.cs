@@ -80,8 +80,6 @@ internal sealed class UrlSuggestions : IDisposable
         box.TextChanged += OnTextChanged;
         box.LostFocus += OnLostFocus;
         _owner.Resize += (_, __) => Position();
-        // Row height changes with DPI, so the height is recomputed.
-        _list.DpiChangedAfterParent += (_, __) => Position();
     }
 
     internal bool Visible => _list.Visible;

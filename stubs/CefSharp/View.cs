@@ -51,10 +51,12 @@ namespace CefSharp.Internals
                 switch (node.NodeType)
                 {
                     case HtmlNodeType.Text:
+                        var space = TextRenderer.MeasureText(g, "a a", font, Size.Empty, TextFormatFlags.NoPadding).Width
+                            - TextRenderer.MeasureText(g, "aa", font, Size.Empty, TextFormatFlags.NoPadding).Width;
                         foreach (var word in HtmlEntity.DeEntitize(node.InnerText).Split([' ', '\n', '\t', '\r'], StringSplitOptions.RemoveEmptyEntries))
                         {
-                            var size = TextRenderer.MeasureText(g, word + " ", font, Size.Empty, TextFormatFlags.NoPadding);
-                            Place(word + " ", font, href, null, size);
+                            var size = TextRenderer.MeasureText(g, word, font, Size.Empty, TextFormatFlags.NoPadding);
+                            Place(word + " ", font, href, null, new Size(size.Width + space, size.Height));
                         }
                         return;
                     case HtmlNodeType.Comment:
