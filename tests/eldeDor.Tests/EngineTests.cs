@@ -12,7 +12,13 @@ public class EngineTests
 {
     private readonly TestTabHost _host = new();
 
-    private BrowserTab NewTab() => new(_host, "about:blank");
+    /// <summary>A tab whose first page has been shown, so nothing of it is still on its way.</summary>
+    private BrowserTab NewTab()
+    {
+        var tab = new BrowserTab(_host, "data:text/html,ready");
+        TestProfile.WaitFor(() => tab.Control.Text == "ready ");
+        return tab;
+    }
 
     [Fact]
     public void EachInternalPageRendersFromTheStores()

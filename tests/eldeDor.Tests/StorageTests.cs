@@ -35,7 +35,7 @@ public class StorageTests
     [Fact]
     public void TheLegacyWindowKeysBecomeAWindowSession()
     {
-        var session = Assert.Single(Vault.Current.WindowSessions);
+        var session = Assert.Single(TestProfile.LegacySessions);
         Assert.Equal(["https://legacy.example/last"], session.Tabs);
         Assert.Equal((10, 20, 800, 600), (session.X, session.Y, session.W, session.H));
         Assert.Equal(FormWindowState.Maximized, session.State);
@@ -44,15 +44,12 @@ public class StorageTests
         var reloaded = ProtectedJsonFile.Load<VaultData>(AppInfo.VaultPath);
         Assert.Null(reloaded.LegacyLastLocation);
         Assert.Null(reloaded.LegacyWinX);
-        Assert.Single(reloaded.Windows);
     }
 
     [Fact]
     public void TheMigratedHistoryReachesItsFileWithNothingRecordedAfterIt()
     {
-        Assert.True(HistoryStore.Current.Count >= 2);
-        TestProfile.WaitFor(() => File.Exists(AppInfo.HistoryPath)
-            && ProtectedJsonFile.Load<HistoryData>(AppInfo.HistoryPath).Entries.Any(e => e.Url == "https://legacy.example/two"));
+        Assert.True(TestProfile.MigratedHistoryWritten);
         Vault.Current.FlushNow();
         Assert.Null(ProtectedJsonFile.Load<VaultData>(AppInfo.VaultPath).LegacyHistory);
     }

@@ -20,7 +20,6 @@ internal static class TestProfile
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("ELDEDOR_PASSWORDMAP_API", PasswordMapServer.Api);
-        eldeDor.Browser.CefBootstrap.Initialize();
         ProtectedJsonFile.Save(AppInfo.VaultPath, new VaultData
         {
             LegacyLastLocation = "https://legacy.example/last",
@@ -28,7 +27,24 @@ internal static class TestProfile
             LegacyWindowState = FormWindowState.Maximized,
             LegacyHistory = ["https://legacy.example/one", "https://legacy.example/two"],
         });
+        eldeDor.Browser.CefBootstrap.Initialize();
+
+        // The first touch of the stores migrates that vault; seen here, before any test can change
+        // history or the window sessions.
+        LegacySessions = Vault.Current.WindowSessions;
+        _ = HistoryStore.Current;
+        for (var i = 0; i < 50 && !MigratedHistoryWritten; i++)
+        {
+            Thread.Sleep(100);
+            MigratedHistoryWritten = File.Exists(AppInfo.HistoryPath)
+                && ProtectedJsonFile.Load<HistoryData>(AppInfo.HistoryPath).Entries.Any(e => e.Url == "https://legacy.example/two");
+        }
     }
+
+    internal static List<WindowSession> LegacySessions = [];
+
+    /// <summary>Whether the migrated history reached its file with nothing recorded after it.</summary>
+    internal static bool MigratedHistoryWritten;
 
     /// <summary>Waits for a store's debounced write to reach its file.</summary>
     internal static void WaitFor(Func<bool> done)
