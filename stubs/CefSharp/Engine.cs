@@ -81,7 +81,7 @@ namespace CefSharp.Internals
         public bool IsValid => !IsDisposed;
         public IBrowser Browser => this;
         IRequestContext IBrowserHost.RequestContext => RequestContext;
-        internal RequestContext RequestContext { get; }
+        internal RequestContext RequestContext { get; set; }
         internal HtmlDocument Document { get; private set; }
         internal double ZoomLevel { get; private set; }
         internal string FindTerm { get; private set; }

@@ -157,7 +157,8 @@ namespace CefSharp.Internals
         protected EngineControl()
         {
             SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.Selectable, true);
-            Snapshot.SizeOf = e => e == Engine ? ClientSize : Snapshot.SizeOf(e);
+            var previous = Snapshot.SizeOf;
+            Snapshot.SizeOf = e => e == Engine ? ClientSize : previous(e);
         }
 
         public event EventHandler<AddressChangedEventArgs> AddressChanged;
@@ -417,7 +418,7 @@ namespace CefSharp.WinForms
         public IRequestContext RequestContext
         {
             get => _context;
-            set { if (IsBrowserInitialized) throw new InvalidOperationException("RequestContext can only be set before the browser is created."); _context = value; }
+            set { _context = value; if (Engine is { } engine) engine.RequestContext = value as RequestContext ?? CefSharp.RequestContext.Global; }
         }
 
         public override IWebBrowser WebBrowser => this;

@@ -1,0 +1,271 @@
+using System.Net;
+using System.Reflection;
+using eldeDor.App;
+using eldeDor.Browser;
+using eldeDor.Storage;
+using eldeDor.Ui;
+
+namespace eldeDor.Tests;
+
+/// <summary>The window jobs, through MainWindow as BrowserAppContext creates it, with the message loop pumped here.</summary>
+public class WindowTests : IDisposable
+{
+    private BrowserAppContext _app;
+
+    public WindowTests()
+    {
+        Vault.Current.Update(d =>
+        {
+            d.Settings.RestoreSession = false;
+            d.Settings.Homepage = "eldedor://about/";
+            d.Settings.NewTabPage = "about:blank";
+            d.CurrentZoomLevel = 0;
+        });
+        _app = new BrowserAppContext([]);
+        Pump(() => Window.Active is { IsLoading: false, Url: "eldedor://about/" } tab && tab.Control.Text.Length > 0);
+    }
+
+    public void Dispose()
+    {
+        _app.ExitAll();
+        Pump(() => !_app.Windows.Any());
+    }
+
+    private MainWindow Window => _app.Windows.First();
+
+    internal static void Pump(Func<bool> until)
+    {
+        for (var i = 0; i < 500 && !until(); i++)
+        {
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+        Assert.True(until());
+    }
+
+    private static T Find<T>(Control root, Func<T, bool> match) where T : Control =>
+        root is T found && match(found) ? found : root.Controls.Cast<Control>().Select(c => Find(c, match)).FirstOrDefault(c => c is not null)!;
+
+    /// <summary>Types into the address field and presses Enter, as a user does.</summary>
+    private void Type(MainWindow window, string text)
+    {
+        var box = Find<TextBox>(window, b => b.AccessibleName == "Address and search");
+        box.Text = text;
+        typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(box, [new KeyEventArgs(Keys.Enter)]);
+    }
+
+    private void Shown(string url) => Pump(() => Window.Active is { IsLoading: false } tab && tab.Url == url && tab.Control.Text.Length > 0);
+
+    [Fact]
+    public void TheWindowOpensHomeAndTypedTextLoadsOrSearches()
+    {
+        Assert.Contains(AppInfo.Version, Window.Active!.Control.Text);
+        Type(Window, "history");
+        Shown("eldedor://history/");
+        Vault.Current.Update(d => d.Settings.SearchTemplate = "http://127.0.0.1:9/?q={q}");
+        try
+        {
+            Type(Window, "two words");
+            Pump(() => Window.Active!.Url == "http://127.0.0.1:9/?q=two%20words" && Window.Active.Title == "Cannot open page");
+        }
+        finally { Vault.Current.Update(d => d.Settings.SearchTemplate = "https://duckduckgo.com/?q={q}"); }
+    }
+
+    [Fact]
+    public void BackForwardAndReloadMoveThroughTheTabsHistory()
+    {
+        Type(Window, "bookmarks");
+        Shown("eldedor://bookmarks/");
+        Window.RunShortcut(ShortcutAction.Back);
+        Shown("eldedor://about/");
+        Window.RunShortcut(ShortcutAction.Forward);
+        Shown("eldedor://bookmarks/");
+        var kept = BookmarkStore.Add("Reloaded", "https://reloaded.example/", BookmarkStore.RootId);
+        Window.RunShortcut(ShortcutAction.Reload);
+        Pump(() => Window.Active!.Control.Text.Contains("Reloaded"));
+        BookmarkStore.Remove(kept);
+    }
+
+    [Fact]
+    public void TabsOpenCloseReopenAndCycle()
+    {
+        Window.RunShortcut(ShortcutAction.NewTab);
+        Assert.Equal(2, Window.TabCount);
+        Type(Window, "downloads");
+        Shown("eldedor://downloads/");
+        Window.RunShortcut(ShortcutAction.CloseTab);
+        Assert.Equal(1, Window.TabCount);
+        Window.RunShortcut(ShortcutAction.ReopenClosedTab);
+        Shown("eldedor://downloads/");
+        Window.RunShortcut(ShortcutAction.NextTab);
+        Assert.Equal("eldedor://about/", Window.Active!.Url);
+        Window.RunShortcut(ShortcutAction.PrevTab);
+        Assert.Equal("eldedor://downloads/", Window.Active!.Url);
+        Window.RunShortcut(ShortcutAction.SelectTab1);
+        Assert.Equal(0, Window.IndexOf(Window.Active!));
+        Window.RunShortcut(ShortcutAction.SelectLastTab);
+        Assert.Equal(1, Window.IndexOf(Window.Active!));
+    }
+
+    [Fact]
+    public void APrivateWindowRecordsNoHistoryAndOpensInternalPagesInANormalWindow()
+    {
+        using var server = Serve("<title>secret</title>private page");
+        Window.RunShortcut(ShortcutAction.NewPrivateWindow);
+        var secret = _app.Windows.Single(w => w.IsPrivate);
+        Type(secret, server.Url);
+        Pump(() => secret.Active is { IsLoading: false, Title: "secret" });
+        Assert.DoesNotContain(HistoryStore.Current.Recent(1000), e => e.Url == server.Url);
+
+        secret.RunShortcut(ShortcutAction.History);
+        Pump(() => _app.Windows.Count() == 3);
+        Assert.Equal("eldedor://history/", _app.Windows.Last(w => !w.IsPrivate).Active!.Url);
+        Window.RunShortcut(ShortcutAction.NewWindow);
+        Assert.Equal(4, _app.Windows.Count());
+    }
+
+    [Fact]
+    public void ZoomIsKeptInTheVaultAndFullScreenAndBorderlessHideTheChrome()
+    {
+        Window.RunShortcut(ShortcutAction.ZoomIn);
+        Window.RunShortcut(ShortcutAction.ZoomIn);
+        Assert.Equal(2, Vault.Current.Read(d => d.CurrentZoomLevel));
+        Window.RunShortcut(ShortcutAction.ZoomOut);
+        Assert.Equal(1, Vault.Current.Read(d => d.CurrentZoomLevel));
+        Window.RunShortcut(ShortcutAction.ZoomReset);
+        Assert.Equal(0, Vault.Current.Read(d => d.CurrentZoomLevel));
+
+        var address = Find<TextBox>(Window, b => b.AccessibleName == "Address and search");
+        Window.RunShortcut(ShortcutAction.FullScreen);
+        Assert.True(Window.IsFullScreen);
+        Assert.False(address.Parent!.Parent!.Visible);
+        Window.RunShortcut(ShortcutAction.Stop);
+        Assert.False(Window.IsFullScreen);
+        Assert.True(address.Parent!.Parent!.Visible);
+        Window.RunShortcut(ShortcutAction.Borderless);
+        Assert.False(address.Parent!.Parent!.Visible);
+        Window.RunShortcut(ShortcutAction.Borderless);
+        Assert.True(address.Parent!.Parent!.Visible);
+    }
+
+    [Fact]
+    public void EachInternalPageOpensFromTheMenuAndReusesItsTab()
+    {
+        Window.OpenHistory();
+        Shown("eldedor://history/");
+        Window.OpenDashboard();
+        Shown("eldedor://dashboard/");
+        Window.OpenHistory();
+        Shown("eldedor://history/");
+        Window.OpenSettings();
+        Shown("eldedor://settings/");
+        Window.OpenAbout();
+        Assert.Equal(4, Window.TabCount);
+        Assert.Equal(0, Window.IndexOf(Window.Active!));
+    }
+
+    [Fact]
+    public void CtrlDBookmarksThePageAndTheBarShowsIt()
+    {
+        using var server = Serve("<title>Worth keeping</title>keep me");
+        Type(Window, server.Url);
+        Pump(() => Window.Active is { IsLoading: false, Title: "Worth keeping" });
+        Answer("Add bookmark", "Save");
+        Window.RunShortcut(ShortcutAction.AddBookmark);
+        var kept = BookmarkStore.FindByUrl(server.Url);
+        Assert.Equal("Worth keeping", kept.Title);
+        Assert.True(BookmarkStore.BarVisible);
+        Pump(() => Find<BookmarksBar>(Window, _ => true).Visible);
+
+        Answer("Edit bookmark", "Remove");
+        Window.RunShortcut(ShortcutAction.AddBookmark);
+        Assert.Null(BookmarkStore.FindByUrl(server.Url));
+    }
+
+    [Fact]
+    public void APagesWindowOpenBecomesATabBesideItsOpener()
+    {
+        using var server = Serve("<title>opener</title><script>window.open('data:text/html,popped');</script>");
+        Window.RunShortcut(ShortcutAction.NewTab);
+        Window.SelectTab(0);
+        Type(Window, server.Url);
+        Pump(() => Window.TabCount == 3);
+        Window.SelectTab(1);
+        Pump(() => Window.Active!.Control.Text == "popped ");
+    }
+
+    [Fact]
+    public void ALocationRequestIsAnsweredFromTheBarAndRemembered()
+    {
+        using var server = Serve("<title>map</title><script>navigator.geolocation.getCurrentPosition(function(){}, function(e){ document.title = 'code ' + e.code; });</script>");
+        Vault.Current.Update(d => d.Settings.LocationEnabled = true);
+        Type(Window, server.Url);
+        var bar = Find<PermissionBar>(Window, _ => true);
+        Pump(() => bar.Visible);
+        Find<Button>(bar, b => b.Text == "Always").PerformClick();
+        Pump(() => Window.Active!.Title == "code 2");
+        Assert.True(Vault.Current.LocationDecision(server.Url.TrimEnd('/')));
+        Assert.False(bar.Visible);
+    }
+
+    [Fact]
+    public void TheWindowSessionsComeBackAfterARestart()
+    {
+        Vault.Current.Update(d => d.Settings.RestoreSession = true);
+        Window.OpenHistory();
+        Shown("eldedor://history/");
+        Window.RunShortcut(ShortcutAction.NewTab);
+        Window.SelectTab(1);
+        _app.ExitAll();
+        Pump(() => !_app.Windows.Any());
+
+        _app = new BrowserAppContext([]);
+        var restored = Assert.Single(_app.Windows);
+        Assert.Equal(["eldedor://about/", "eldedor://history/"], restored.CaptureSession()!.Tabs);
+        Assert.Equal("eldedor://history/", restored.Active!.Url);
+        Vault.Current.Update(d => d.Settings.RestoreSession = false);
+    }
+
+    /// <summary>Answers the next dialog with this title by pressing one of its buttons.</summary>
+    private static void Answer(string title, string button)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title) is not { } dialog) return;
+            timer.Dispose();
+            Find<Button>(dialog, b => b.Text == button).PerformClick();
+        };
+        timer.Start();
+    }
+
+    /// <summary>A page served on this machine, for as long as the test holds it.</summary>
+    internal static Served Serve(string html) => new(html);
+
+    internal sealed class Served : IDisposable
+    {
+        private readonly HttpListener _listener = new();
+
+        internal Served(string html)
+        {
+            Url = $"http://127.0.0.1:{PasswordMapServer.FreePort()}/";
+            _listener.Prefixes.Add(Url);
+            _listener.Start();
+            var body = System.Text.Encoding.UTF8.GetBytes(html);
+            _ = Task.Run(async () =>
+            {
+                while (_listener.IsListening)
+                {
+                    var context = await _listener.GetContextAsync();
+                    context.Response.ContentType = "text/html";
+                    await context.Response.OutputStream.WriteAsync(body, 0, body.Length);
+                    context.Response.Close();
+                }
+            });
+        }
+
+        internal string Url { get; }
+
+        public void Dispose() => _listener.Close();
+    }
+}
