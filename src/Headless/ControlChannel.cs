@@ -19,9 +19,9 @@ namespace eldeDor.Headless;
 /// reach, carrying one JSON line in each direction.
 ///
 /// A request is {id, op, ...}. An answer either copies the id and carries ok:true with a
-/// result, or ok:false with an error code: bad-request, unknown-instance, unknown-op,
-/// capacity, failed, timeout, shutdown-failed, shutting-down. Lines are capped at 32 MiB;
-/// answer lines at 64 MiB.
+/// result, or ok:false with an error code: bad-request, bad-url, unknown-op, no-instance,
+/// cap, not-ready, timeout, exception, not-serializable, failed, shutting-down. Lines are
+/// capped at 32 MiB; answer lines at 64 MiB.
 ///
 /// Identity comes from the pipe (named at random, created owner-only), and every command
 /// is validated the same way whether it came from "eldeDor headless" or from anything
@@ -917,6 +917,12 @@ internal sealed class ControlChannel : IDisposable
 
         internal static NamedPipeServerStream Create(string name, bool firstInstance)
         {
+            // Without kernel32 (Mono on Linux) a plain pipe of the same name serves; it is a socket
+            // in the user's own temporary folder.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return new NamedPipeServerStream(name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous, PipeBuffer, PipeBuffer);
+
             byte[] descriptor;
             using (var identity = WindowsIdentity.GetCurrent())
             {

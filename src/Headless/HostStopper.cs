@@ -30,13 +30,13 @@ internal static class HostStopper
             if (!reply.RootElement.TryGetProperty("ok", out var ok) || ok.ValueKind != JsonValueKind.True)
                 return HostStopOutcome.NotAsked;
         }
-        catch (TimeoutException) { return HostStopOutcome.NotAsked; }
         catch (JsonException) { return HostStopOutcome.NotAsked; }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Net.Sockets.SocketException)
+        catch (Exception e) when (Refused(e))
         {
             // A record whose pipe refuses is left over from a host that has already gone.
             return HostStopOutcome.Gone;
         }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return HostStopOutcome.NotAsked; }
 
         var deadline = DateTime.UtcNow + timeout;
         while (DateTime.UtcNow < deadline)
@@ -68,7 +68,13 @@ internal static class HostStopper
             pipe.Connect(500);
             return true;
         }
-        catch (TimeoutException) { return true; }
-        catch (Exception) { return false; }
+        catch (Exception e) { return !Refused(e); }
     }
+
+    /// <summary>
+    /// A pipe that is not there: connecting times out while waiting for it to appear. A live host
+    /// always has an instance waiting, so the timeout means no host.
+    /// </summary>
+    private static bool Refused(Exception e) =>
+        e is FileNotFoundException or TimeoutException or System.Net.Sockets.SocketException;
 }

@@ -12,6 +12,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
+using Timer = System.Threading.Timer;
 using System.Threading.Tasks;
 using CefSharp;
 using CefSharp.DevTools;
