@@ -178,9 +178,10 @@ internal static class UpdateChecker
         "psyUpdate", "staged", "eldeDor.json");
 
     /// <summary>
-    /// Where the machine's updater is installed, under Program Files.
+    /// Where the machine's updater is installed, under Program Files. ELDEDOR_UPDATER, when set,
+    /// names it instead (Program Files is empty under Mono).
     /// </summary>
-    private static string UpdaterPath => Path.Combine(
+    private static string UpdaterPath => Environment.GetEnvironmentVariable("ELDEDOR_UPDATER") is { Length: > 0 } updater ? updater : Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
         "psyUpdate", "psyUpdate.exe");
 
