@@ -182,6 +182,8 @@ public class ConsoleWindowTests
         open.PerformClick();
         open.PerformClick();
         Assert.Equal(2, fleet.Count);
+        // The row is chosen as a click on it would.
+        Find<InstanceList>(window, _ => true).Select(fleet.Snapshot()[0].Id);
         Find<Button>(window, b => b.Text == "Close").PerformClick();
         WindowTests.Pump(() => fleet.Count == 1);
         Find<Button>(window, b => b.Text == "Close all").PerformClick();
