@@ -226,6 +226,66 @@ public class WindowTests : IDisposable
         Vault.Current.Update(d => d.Settings.RestoreSession = false);
     }
 
+    [Fact]
+    public void TheTabMenuClosesTabsToTheRightAndTheOthers()
+    {
+        for (var i = 0; i < 3; i++) Window.RunShortcut(ShortcutAction.NewTab);
+        var strip = Find<TabStrip>(Window, _ => true);
+        var second = strip.TabSlotBounds(1);
+        typeof(Control).GetMethod("OnMouseDown", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(strip, [new MouseEventArgs(MouseButtons.Right, 1, second.X + 10, second.Y + 5, 0)]);
+        var menu = (ContextMenuStrip)typeof(MainWindow).GetField("_tabMenu", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Window)!;
+        menu.Items.Cast<ToolStripItem>().Single(i => i.Text == "Close tabs to the right").PerformClick();
+        Assert.Equal((2, 1), (Window.TabCount, Window.IndexOf(Window.Active!)));
+        menu.Items.Cast<ToolStripItem>().Single(i => i.Text == "Close other tabs").PerformClick();
+        Assert.Equal(1, Window.TabCount);
+        Assert.Equal("about:blank", Window.Active!.Url);
+    }
+
+    [Fact]
+    public void FindInPageOpensWithItsKeyAndEscapeClosesIt()
+    {
+        var find = Find<FindBar>(Window, _ => true);
+        Window.RunShortcut(ShortcutAction.Find);
+        Assert.True(find.Visible);
+        var box = Find<TextBox>(find, _ => true);
+        box.Text = "Version";
+        Window.RunShortcut(ShortcutAction.FindNext);
+        Window.RunShortcut(ShortcutAction.FindPrev);
+        typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(box, [new KeyEventArgs(Keys.Escape)]);
+        Assert.False(find.Visible);
+    }
+
+    [Fact]
+    public void ThePasswordsPaneOpensAndCloses()
+    {
+        Window.ShowPasswords();
+        var pane = Find<PasswordsPane>(Window, _ => true);
+        Assert.True(pane.Parent!.Visible);
+        Find<Button>(pane, b => b.Text == "✕").PerformClick();
+        Pump(() => pane.IsDisposed);
+    }
+
+    [Fact]
+    public void TheCertificateWarningCancelsAndProceeds()
+    {
+        var tab = Window.Active!;
+        var warning = Find<CertificateWarning>(Window, _ => true);
+        Window.AskCertificate(tab, "https://self-signed.example/");
+        Assert.True(warning.Visible);
+        Find<Button>(warning, b => b.Text == "Cancel").PerformClick();
+        Assert.False(warning.Visible);
+        Pump(() => tab.Url == "about:blank");
+
+        Window.AskCertificate(tab, "https://self-signed.example/");
+        Find<Button>(warning, b => b.Text == "Proceed").PerformClick();
+        Assert.False(warning.Visible);
+        Pump(() => tab.Url == "https://self-signed.example/");
+        Vault.Current.Update(d => d.Settings.AllowInvalidCertificates = true);
+        try { Assert.False(CertificatePolicy.MustAsk(tab, "https://self-signed.example/")); }
+        finally { Vault.Current.Update(d => d.Settings.AllowInvalidCertificates = false); }
+    }
+
     /// <summary>Answers the next dialog with this title by pressing one of its buttons.</summary>
     private static void Answer(string title, string button)
     {
