@@ -185,8 +185,9 @@ public class ConsoleWindowTests
         // The row is chosen as a click on it would.
         Find<InstanceList>(window, _ => true).Select(fleet.Snapshot()[0].Id);
         Find<Button>(window, b => b.Text == "Close").PerformClick();
-        WindowTests.Pump(() => fleet.Count == 1);
+        // A close waits for the browser to go, up to the instance's own limits.
+        WindowTests.Pump(() => fleet.Count == 1, 30);
         Find<Button>(window, b => b.Text == "Close all").PerformClick();
-        WindowTests.Pump(() => fleet.Count == 0);
+        WindowTests.Pump(() => fleet.Count == 0, 30);
     }
 }

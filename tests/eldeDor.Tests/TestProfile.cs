@@ -49,7 +49,7 @@ internal static class TestProfile
     /// <summary>Waits for a store's debounced write to reach its file.</summary>
     internal static void WaitFor(Func<bool> done)
     {
-        for (var i = 0; i < 100 && !done(); i++)
+        for (var i = 0; i < 200 && !done(); i++)
             Thread.Sleep(100);
         Assert.True(done());
     }

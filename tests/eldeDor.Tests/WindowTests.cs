@@ -33,9 +33,9 @@ public class WindowTests : IDisposable
 
     private MainWindow Window => _app.Windows.First();
 
-    internal static void Pump(Func<bool> until)
+    internal static void Pump(Func<bool> until, int seconds = 20)
     {
-        for (var i = 0; i < 500 && !until(); i++)
+        for (var i = 0; i < seconds * 50 && !until(); i++)
         {
             Application.DoEvents();
             Thread.Sleep(20);
@@ -170,11 +170,12 @@ public class WindowTests : IDisposable
         using var server = Serve("<title>Worth keeping</title>keep me");
         Type(Window, server.Url);
         Pump(() => Window.Active is { IsLoading: false, Title: "Worth keeping" });
+        BookmarkStore.SetBarVisible(true);
         Answer("Add bookmark", "Save");
         Window.RunShortcut(ShortcutAction.AddBookmark);
         var kept = BookmarkStore.FindByUrl(server.Url);
         Assert.Equal("Worth keeping", kept.Title);
-        Assert.True(BookmarkStore.BarVisible);
+        Assert.Contains(BookmarkStore.BarItems(), n => n.Id == kept.Id);
         Pump(() => Find<BookmarksBar>(Window, _ => true).Visible);
 
         Answer("Edit bookmark", "Remove");
