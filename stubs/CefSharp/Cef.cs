@@ -253,7 +253,11 @@ namespace CefSharp.WinForms.Handler
 
         protected override bool OnBeforePopup(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame, string targetUrl, string targetFrameName, WindowOpenDisposition targetDisposition, bool userGesture, IPopupFeatures popupFeatures, IWindowInfo windowInfo, IBrowserSettings browserSettings, ref bool noJavascriptAccess, out IWebBrowser newBrowser)
         {
+            // A control made on the engine thread would install the WinForms context there in place
+            // of the engine's own, and the engine's awaits would wait for a message loop it has not.
+            var engineContext = SynchronizationContext.Current;
             var control = new Host.ChromiumHostControl(chromiumWebBrowser, this);
+            SynchronizationContext.SetSynchronizationContext(engineContext);
             newBrowser = null;
             _created?.Invoke(control, targetUrl);
             control.Start(targetUrl);

@@ -53,7 +53,10 @@ public sealed class HeadlessTests : IDisposable
         var bytes = Encoding.UTF8.GetBytes(line + "\n");
         _pipe.Write(bytes, 0, bytes.Length);
         _pipe.Flush();
-        return (JsonObject)JsonNode.Parse(_reader.ReadLine()!)!;
+        // Bounded, so a host that never answers fails the test instead of holding it.
+        var answer = Task.Run(_reader.ReadLine);
+        Assert.True(answer.Wait(60000), "no answer to " + line);
+        return (JsonObject)JsonNode.Parse(answer.Result!)!;
     }
 
     private JsonObject Call(string op, JsonObject? fields = null)

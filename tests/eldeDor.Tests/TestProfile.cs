@@ -20,6 +20,8 @@ internal static class TestProfile
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("ELDEDOR_PASSWORDMAP_API", PasswordMapServer.Api);
+        // An exception in a window's handler fails its test, rather than waiting on an error dialog.
+        Application.SetUnhandledExceptionMode(UnhandledExceptionMode.ThrowException);
         ProtectedJsonFile.Save(AppInfo.VaultPath, new VaultData
         {
             LegacyLastLocation = "https://legacy.example/last",
@@ -45,6 +47,25 @@ internal static class TestProfile
 
     /// <summary>Whether the migrated history reached its file with nothing recorded after it.</summary>
     internal static bool MigratedHistoryWritten;
+
+    /// <summary>
+    /// Runs act on the next dialog with this title once it is up. One that never comes closes
+    /// whatever modal window stands instead, so the test fails rather than waits forever.
+    /// </summary>
+    internal static void OnDialog(string title, Action<Form> act)
+    {
+        var started = Environment.TickCount;
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title && f.Visible);
+            if (dialog is null && Environment.TickCount - started < 15000) return;
+            timer.Dispose();
+            if (dialog is not null) act(dialog);
+            else foreach (var modal in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) modal.Close();
+        };
+        timer.Start();
+    }
 
     /// <summary>Waits for a store's debounced write to reach its file.</summary>
     internal static void WaitFor(Func<bool> done)

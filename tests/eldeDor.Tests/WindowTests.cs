@@ -171,7 +171,12 @@ public class WindowTests : IDisposable
         Type(Window, server.Url);
         Pump(() => Window.Active is { IsLoading: false, Title: "Worth keeping" });
         BookmarkStore.SetBarVisible(true);
-        Answer("Add bookmark", "Save");
+        TestProfile.OnDialog("Add bookmark", dialog =>
+        {
+            // Filed at the top, where the bar shows it.
+            Find<ComboBox>(dialog, _ => true).SelectedIndex = 0;
+            Find<Button>(dialog, b => b.Text == "Save").PerformClick();
+        });
         Window.RunShortcut(ShortcutAction.AddBookmark);
         var kept = BookmarkStore.FindByUrl(server.Url);
         Assert.Equal("Worth keeping", kept.Title);
@@ -288,17 +293,8 @@ public class WindowTests : IDisposable
     }
 
     /// <summary>Answers the next dialog with this title by pressing one of its buttons.</summary>
-    private static void Answer(string title, string button)
-    {
-        var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
-        {
-            if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title) is not { } dialog) return;
-            timer.Dispose();
-            Find<Button>(dialog, b => b.Text == button).PerformClick();
-        };
-        timer.Start();
-    }
+    private static void Answer(string title, string button) =>
+        TestProfile.OnDialog(title, dialog => Find<Button>(dialog, b => b.Text == button).PerformClick());
 
     /// <summary>A page served on this machine, for as long as the test holds it.</summary>
     internal static Served Serve(string html) => new(html);
