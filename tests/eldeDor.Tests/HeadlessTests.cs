@@ -173,6 +173,16 @@ public class ConsoleWindowTests
     [Fact]
     public void OpenCloseAndCloseAllGoThroughTheFleet()
     {
+        // The window's awaits come back through its own message loop, which Pump drives here,
+        // not through the test runner's threads.
+        var runner = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        try { OpenCloseAndCloseAll(); }
+        finally { SynchronizationContext.SetSynchronizationContext(runner); }
+    }
+
+    private static void OpenCloseAndCloseAll()
+    {
         var fleet = new Fleet();
         using var window = new ConsoleWindow(fleet);
         window.Reveal();
