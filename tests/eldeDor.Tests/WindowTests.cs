@@ -11,13 +11,9 @@ namespace eldeDor.Tests;
 public class WindowTests : IDisposable
 {
     private BrowserAppContext _app;
-    private readonly SynchronizationContext? _runner = SynchronizationContext.Current;
 
     public WindowTests()
     {
-        // The windows' awaits come back through their own message loop, which Pump drives here,
-        // not through the test runner's threads.
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         Vault.Current.Update(d =>
         {
             d.Settings.RestoreSession = false;
@@ -33,7 +29,6 @@ public class WindowTests : IDisposable
     {
         _app.ExitAll();
         Pump(() => !_app.Windows.Any());
-        SynchronizationContext.SetSynchronizationContext(_runner);
     }
 
     private MainWindow Window => _app.Windows.First();
