@@ -20,8 +20,11 @@ internal static class Compat
     extension(Icon)
     {
         /// <summary>The file's icon at a size, or null when it has none.</summary>
-        internal static Icon? ExtractIcon(string filePath, int id, int size) =>
-            Icon.ExtractAssociatedIcon(filePath) is { } icon ? new Icon(icon, size, size) : null;
+        internal static Icon? ExtractIcon(string filePath, int id, int size)
+        {
+            using var icon = Icon.ExtractAssociatedIcon(filePath);
+            return icon is null ? null : new Icon(icon, size, size);
+        }
     }
 
     private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TextBox, Label> Hints = new();

@@ -35,7 +35,6 @@ namespace CefSharp.Internals
             if (doc is null) return pieces;
             var scale = (float)Math.Pow(1.2, engine.ZoomLevel);
             var normal = new Font(baseFont.FontFamily, baseFont.Size * scale);
-            var link = new Font(normal, FontStyle.Underline);
             int x = 8, y = 8, line = normal.Height;
 
             void Break() { if (x > 8) { x = 8; y += line + 4; line = normal.Height; } }
@@ -88,7 +87,6 @@ namespace CefSharp.Internals
                 if (block) Break();
             }
             Walk(doc.DocumentNode, null, normal);
-            _ = link;
             return pieces;
         }
 
