@@ -36,7 +36,7 @@ internal sealed class TestTabHost : ITabHost
     {
         tab.Control.Text = "\0";
         Assert.True(tab.Navigate(typed));
-        TestProfile.WaitFor(() => !tab.IsLoading && tab.Control.Text != "\0");
+        TestProfile.WaitFor(() => tab.Control.Text != "\0" && !tab.IsLoading);
         return tab.Control.Text;
     }
 }

@@ -54,7 +54,16 @@ public class WindowTests : IDisposable
         typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(box, [new KeyEventArgs(Keys.Enter)]);
     }
 
-    private void Shown(string url) => Pump(() => Window.Active is { IsLoading: false } tab && tab.Url == url && tab.Control.Text.Length > 0);
+    private void Shown(string url)
+    {
+        Pump(() => Settled(Window.Active!, url));
+        Application.DoEvents();
+        Assert.NotEmpty(Window.Active!.Control.Text);
+    }
+
+    /// <summary>The engine has committed and finished this address; the tab's own Url is set before the load starts.</summary>
+    private static bool Settled(BrowserTab tab, string url) =>
+        !tab.IsLoading && tab.Url == url && tab.Control is CefSharp.WinForms.ChromiumWebBrowser { IsBrowserInitialized: true } web && web.GetBrowser().MainFrame.Url == url;
 
     [Fact]
     public void TheWindowOpensHomeAndTypedTextLoadsOrSearches()
@@ -281,7 +290,7 @@ public class WindowTests : IDisposable
         Assert.True(warning.Visible);
         Find<Button>(warning, b => b.Text == "Cancel").PerformClick();
         Assert.False(warning.Visible);
-        Pump(() => tab.Url == "about:blank");
+        Pump(() => Settled(tab, "about:blank"));
 
         Window.AskCertificate(tab, "https://self-signed.example/");
         Find<Button>(warning, b => b.Text == "Proceed").PerformClick();
