@@ -198,7 +198,11 @@ namespace CefSharp.Internals
         private void OnUi(Action action)
         {
             if (IsDisposed) return;
-            if (IsHandleCreated) BeginInvoke(action); else action();
+            // Text is measured on the window's thread: the drawing library is not safe across threads.
+            // A view in no window yet (a background tab) goes through the nearest one that has a handle.
+            for (Control c = this; c is not null; c = c.Parent)
+                if (c.IsHandleCreated) { c.BeginInvoke(action); return; }
+            action();
         }
 
         protected override void OnSizeChanged(EventArgs e) { base.OnSizeChanged(e); Relayout(); }
