@@ -490,7 +490,7 @@ internal static partial class DownloadCenter
                 return;
             }
             // Shell execution opens the folder in the default file manager.
-            using (Process.Start(new ProcessStartInfo { FileName = folder, UseShellExecute = true }))
+            using (Process.Start(AppLinks.ShellOpen(folder)))
             {
             }
         }

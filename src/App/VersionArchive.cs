@@ -73,7 +73,7 @@ internal static class VersionArchive
             // The folder is created first so there is always something for the file manager to
             // open, even before anything has been kept.
             System.IO.Directory.CreateDirectory(Directory);
-            using Process? p = Process.Start(new ProcessStartInfo { FileName = Directory, UseShellExecute = true });
+            using Process? p = Process.Start(eldeDor.Browser.AppLinks.ShellOpen(Directory));
         }
         catch (Exception) { }
     }

@@ -70,7 +70,7 @@ internal static class AppLinks
     try
     {
       // Argument-based, never a command line string: the address reaches ShellExecute as one argument.
-      Process.Start(new ProcessStartInfo(address) { UseShellExecute = true })?.Dispose();
+      Process.Start(ShellOpen(address))?.Dispose();
       Diagnostics.Step("applink: opened " + scheme + ":");
       return true;
     }
@@ -140,6 +140,18 @@ internal static class AppLinks
     // The text ends at its NUL; without one the whole buffer is taken.
     var end = Array.IndexOf(buffer, '\0');
     return new string(buffer, 0, end < 0 ? buffer.Length : end).Trim();
+  }
+
+  /// <summary>
+  /// Shell execution of a file, folder or address. Mono's opens nothing on Linux, so there the
+  /// desktop's xdg-open is handed the target as one argument.
+  /// </summary>
+  internal static ProcessStartInfo ShellOpen(string target)
+  {
+    if (Environment.OSVersion.Platform == PlatformID.Win32NT) return new ProcessStartInfo(target) { UseShellExecute = true };
+    var psi = new ProcessStartInfo("xdg-open") { UseShellExecute = false };
+    psi.ArgumentList.Add(target);
+    return psi;
   }
 
   /// <summary>

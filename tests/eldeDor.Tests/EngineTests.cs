@@ -145,6 +145,8 @@ public class EngineTests
         Assert.Equal(body, File.ReadAllBytes(record.FullPath));
         Assert.Equal(body.Length, record.ReceivedBytes);
 
+        TestTabHost.Show(tab, $"eldedor://downloads/?show={record.Id}");
+        TestProfile.WaitOpened(TestProfile.Root);
         TestTabHost.Show(tab, $"eldedor://downloads/?remove={record.Id}");
         Assert.DoesNotContain(DownloadCenter.Recent(), r => r.Id == record.Id);
     }

@@ -31,6 +31,14 @@ internal static class TestProfile
         });
         eldeDor.Browser.CefBootstrap.Initialize();
 
+        // The desktop's handler registry: eldetest: links and folders go to a script that notes what it was handed.
+        Directory.CreateDirectory(Path.Combine(Root, "data", "applications"));
+        File.WriteAllText(Path.Combine(Root, "opened.sh"), $"echo \"$1\" > '{Opened}'\n");
+        File.WriteAllText(Path.Combine(Root, "data", "applications", "eldetest.desktop"),
+            $"[Desktop Entry]\nType=Application\nName=Elde Test\nExec=sh {Root}/opened.sh %u\n");
+        File.WriteAllText(Path.Combine(Root, "config", "mimeapps.list"),
+            "[Default Applications]\nx-scheme-handler/eldetest=eldetest.desktop\ninode/directory=eldetest.desktop\n");
+
         // The first touch of the stores migrates that vault; seen here, before any test can change
         // history or the window sessions.
         LegacySessions = Vault.Current.WindowSessions;
@@ -65,6 +73,15 @@ internal static class TestProfile
             else foreach (var modal in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) modal.Close();
         };
         timer.Start();
+    }
+
+    private static readonly string Opened = Path.Combine(Root, "opened");
+
+    /// <summary>Waits until the desktop has been handed this address or folder.</summary>
+    internal static void WaitOpened(string target)
+    {
+        WaitFor(() => File.Exists(Opened) && File.ReadAllText(Opened).Trim() == target);
+        File.Delete(Opened);
     }
 
     /// <summary>Waits for a store's debounced write to reach its file.</summary>

@@ -96,6 +96,8 @@ public sealed class UpdateTests : IDisposable
             page.ProcessRequestAsync(new CefSharp.Request { Url = "eldedor://settings/?save=1" }, new NoCallback());
             Assert.Equal("eldedor://settings/?saved=1&confirmarchive=1", page.Headers["Location"]);
             Assert.Equal((1, 5L), VersionArchive.Contents());
+            page.ProcessRequestAsync(new CefSharp.Request { Url = "eldedor://settings/?save=1&archive=1&revealarchive=1" }, new NoCallback());
+            TestProfile.WaitOpened(VersionArchive.Directory);
             page.ProcessRequestAsync(new CefSharp.Request { Url = "eldedor://settings/?save=1&archivepurge=1" }, new NoCallback());
             Assert.Equal((0, 0L), VersionArchive.Contents());
             Assert.False(Vault.Current.Settings.ArchiveOldVersions);

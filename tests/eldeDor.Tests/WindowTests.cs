@@ -224,6 +224,23 @@ public class WindowTests : IDisposable
     }
 
     [Fact]
+    public void ALinkToAnotherProgramAsksFirstAndIsHandedToTheProgramTheDesktopNames()
+    {
+        using var server = Serve("<title>links</title><script>location.href = 'eldetest:hello';</script>");
+        Type(Window, server.Url);
+        var bar = Find<AppLinkBar>(Window, _ => true);
+        Pump(() => bar.Visible);
+        Assert.Equal("eldetest", Window.Active!.PendingAppLink!.App);
+        Find<Button>(bar, b => b.Text == "Cancel").PerformClick();
+        Assert.False(bar.Visible);
+        Window.RunShortcut(ShortcutAction.Reload);
+        Pump(() => bar.Visible);
+        Find<Button>(bar, b => b.Text == "Open").PerformClick();
+        Assert.False(bar.Visible);
+        TestProfile.WaitOpened("eldetest:hello");
+    }
+
+    [Fact]
     public void TheWindowSessionsComeBackAfterARestart()
     {
         Vault.Current.Update(d => d.Settings.RestoreSession = true);
