@@ -152,8 +152,17 @@ namespace CefSharp.Internals
         private int _scroll;
         internal Engine Engine { get; private set; }
 
+        /// <summary>A handle on the thread that makes views, for a view that has none yet (the engine thread makes none).</summary>
+        [ThreadStatic] private static Control _threadMarshal;
+        private readonly Control _owner;
+
         protected EngineControl()
         {
+            if (!Cef.CurrentlyOnThread(CefThreadIds.TID_UI))
+            {
+                if (_threadMarshal is null) { _threadMarshal = new Control(); _threadMarshal.CreateControl(); }
+                _owner = _threadMarshal;
+            }
             SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.Selectable, true);
             var previous = Snapshot.SizeOf;
             Snapshot.SizeOf = e => e == Engine ? ClientSize : previous(e);
@@ -199,10 +208,11 @@ namespace CefSharp.Internals
         {
             if (IsDisposed) return;
             // Text is measured on the window's thread: the drawing library is not safe across threads.
-            // A view in no window yet (a background tab) goes through the nearest one that has a handle.
+            // A view with no handle yet (a background tab, a window not yet shown) goes through the
+            // nearest parent that has one, else through the thread that made it.
             for (Control c = this; c is not null; c = c.Parent)
                 if (c.IsHandleCreated) { c.BeginInvoke(action); return; }
-            action();
+            if (_owner is not null) _owner.BeginInvoke(action); else action();
         }
 
         protected override void OnSizeChanged(EventArgs e) { base.OnSizeChanged(e); Relayout(); }

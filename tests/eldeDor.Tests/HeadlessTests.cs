@@ -166,3 +166,56 @@ public sealed class HeadlessTests : IDisposable
         Assert.Equal(HostStopOutcome.Gone, HostStopper.StopRunningHost(TimeSpan.FromSeconds(1)));
     }
 }
+
+/// <summary>The console window's own buttons, through the fleet it shows.</summary>
+public class ConsoleWindowTests
+{
+    [Fact]
+    public void OpenCloseAndCloseAllGoThroughTheFleet()
+    {
+        // The window's awaits come back through its own message loop, which Pump drives here,
+        // not through the test runner's threads.
+        var runner = SynchronizationContext.Current;
+        using var loop = new ThisThreadContext();
+        SynchronizationContext.SetSynchronizationContext(loop);
+        try { OpenCloseAndCloseAll(); }
+        finally { SynchronizationContext.SetSynchronizationContext(runner); }
+    }
+
+    /// <summary>
+    /// Posts to this thread's message queue. Mono's WindowsFormsSynchronizationContext posts to the
+    /// thread that first made one, which under the runner can be an earlier test's thread.
+    /// </summary>
+    private sealed class ThisThreadContext : SynchronizationContext, IDisposable
+    {
+        private readonly Control _marshal = new();
+        internal ThisThreadContext() => _marshal.CreateControl();
+        public override void Post(SendOrPostCallback d, object? state) => _marshal.BeginInvoke(d, state);
+        public void Dispose() => _marshal.Dispose();
+    }
+
+    private static void OpenCloseAndCloseAll()
+    {
+        var fleet = new Fleet();
+        using var window = new ConsoleWindow(fleet);
+        window.Reveal();
+        static T Find<T>(Control root, Func<T, bool> match) where T : Control =>
+            root is T found && match(found) ? found : root.Controls.Cast<Control>().Select(c => Find(c, match)).FirstOrDefault(c => c is not null)!;
+        var address = Find<TextBox>(window, b => b.AccessibleName == "Address");
+        var open = Find<Button>(window, b => b.Text == "Open");
+
+        address.Text = "about:blank";
+        open.PerformClick();
+        open.PerformClick();
+        Assert.Equal(2, fleet.Count);
+        // The row is chosen as a click on it would, once the list shows it.
+        var list = Find<InstanceList>(window, _ => true);
+        WindowTests.Pump(() => list.Count == 2);
+        list.Select(fleet.Snapshot()[0].Id);
+        Find<Button>(window, b => b.Text == "Close").PerformClick();
+        // A close waits for the browser to go, up to the instance's own limits.
+        WindowTests.Pump(() => fleet.Count == 1, 30);
+        Find<Button>(window, b => b.Text == "Close all").PerformClick();
+        WindowTests.Pump(() => fleet.Count == 0, 30);
+    }
+}

@@ -84,11 +84,14 @@ internal static class TestProfile
         File.Delete(Opened);
     }
 
-    /// <summary>Waits for a store's debounced write to reach its file.</summary>
+    /// <summary>Waits for a store's debounced write to reach its file, or a page to reach its view on this thread.</summary>
     internal static void WaitFor(Func<bool> done)
     {
         for (var i = 0; i < 200 && !done(); i++)
+        {
+            Application.DoEvents();
             Thread.Sleep(100);
+        }
         Assert.True(done());
     }
 }
