@@ -177,14 +177,14 @@ public class ConsoleWindowTests
         // not through the test runner's threads.
         var runner = SynchronizationContext.Current;
         using var loop = new ThisThreadContext();
-        SynchronizationContext.SetSynchronizationContext(loop);
-        try { OpenCloseAndCloseAll(); }
+        try { OpenCloseAndCloseAll(loop); }
         finally { SynchronizationContext.SetSynchronizationContext(runner); }
     }
 
     /// <summary>
     /// Posts to this thread's message queue. Mono's WindowsFormsSynchronizationContext posts to the
-    /// thread that first made one, which under the runner can be an earlier test's thread.
+    /// thread that first made one, which under the runner can be an earlier test's thread; Mono
+    /// installs it when a thread makes its first window, so this one is set after that.
     /// </summary>
     private sealed class ThisThreadContext : SynchronizationContext, IDisposable
     {
@@ -194,11 +194,12 @@ public class ConsoleWindowTests
         public void Dispose() => _marshal.Dispose();
     }
 
-    private static void OpenCloseAndCloseAll()
+    private static void OpenCloseAndCloseAll(SynchronizationContext loop)
     {
         var fleet = new Fleet();
         using var window = new ConsoleWindow(fleet);
         window.Reveal();
+        SynchronizationContext.SetSynchronizationContext(loop);
         static T Find<T>(Control root, Func<T, bool> match) where T : Control =>
             root is T found && match(found) ? found : root.Controls.Cast<Control>().Select(c => Find(c, match)).FirstOrDefault(c => c is not null)!;
         var address = Find<TextBox>(window, b => b.AccessibleName == "Address");
