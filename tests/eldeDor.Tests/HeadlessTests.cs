@@ -173,7 +173,7 @@ public class ConsoleWindowTests
     [Fact]
     public void OpenCloseAndCloseAllGoThroughTheFleet()
     {
-        // The window's awaits come back through its own message loop, which Pump drives here,
+        // The window's awaits come back through its own message loop, which WaitFor drives here,
         // not through the test runner's threads.
         var runner = SynchronizationContext.Current;
         using var loop = new ThisThreadContext();
@@ -200,23 +200,21 @@ public class ConsoleWindowTests
         using var window = new ConsoleWindow(fleet);
         window.Reveal();
         SynchronizationContext.SetSynchronizationContext(loop);
-        static T Find<T>(Control root, Func<T, bool> match) where T : Control =>
-            root is T found && match(found) ? found : root.Controls.Cast<Control>().Select(c => Find(c, match)).FirstOrDefault(c => c is not null)!;
-        var address = Find<TextBox>(window, b => b.AccessibleName == "Address");
-        var open = Find<Button>(window, b => b.Text == "Open");
+        var address = TestProfile.Find<TextBox>(window, b => b.AccessibleName == "Address");
+        var open = TestProfile.Find<Button>(window, b => b.Text == "Open");
 
         address.Text = "about:blank";
         open.PerformClick();
         open.PerformClick();
         Assert.Equal(2, fleet.Count);
         // The row is chosen as a click on it would, once the list shows it.
-        var list = Find<InstanceList>(window, _ => true);
-        WindowTests.Pump(() => list.Count == 2);
+        var list = TestProfile.Find<InstanceList>(window, _ => true);
+        TestProfile.WaitFor(() => list.Count == 2);
         list.Select(fleet.Snapshot()[0].Id);
-        Find<Button>(window, b => b.Text == "Close").PerformClick();
+        TestProfile.Find<Button>(window, b => b.Text == "Close").PerformClick();
         // A close waits for the browser to go, up to the instance's own limits.
-        WindowTests.Pump(() => fleet.Count == 1, 30);
-        Find<Button>(window, b => b.Text == "Close all").PerformClick();
-        WindowTests.Pump(() => fleet.Count == 0, 30);
+        TestProfile.WaitFor(() => fleet.Count == 1, 30);
+        TestProfile.Find<Button>(window, b => b.Text == "Close all").PerformClick();
+        TestProfile.WaitFor(() => fleet.Count == 0, 30);
     }
 }

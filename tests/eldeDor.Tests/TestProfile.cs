@@ -84,14 +84,22 @@ internal static class TestProfile
         File.Delete(Opened);
     }
 
-    /// <summary>Waits for a store's debounced write to reach its file, or a page to reach its view on this thread.</summary>
-    internal static void WaitFor(Func<bool> done)
+    /// <summary>Waits, pumping this thread's messages, for a store's write, a page, a window or a process to get there.</summary>
+    internal static void WaitFor(Func<bool> done, int seconds = 20)
     {
-        for (var i = 0; i < 200 && !done(); i++)
+        for (var i = 0; i < seconds * 50 && !done(); i++)
         {
             Application.DoEvents();
-            Thread.Sleep(100);
+            Thread.Sleep(20);
         }
         Assert.True(done());
     }
+
+    /// <summary>The first control under root, root included, of this type that matches.</summary>
+    internal static T Find<T>(Control root, Func<T, bool> match) where T : Control =>
+        root is T found && match(found) ? found : root.Controls.Cast<Control>().Select(c => Find(c, match)).FirstOrDefault(c => c is not null)!;
+
+    /// <summary>A key pressed in the control, as the keyboard delivers it.</summary>
+    internal static void Press(Control control, Keys key) =>
+        typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(control, [new KeyEventArgs(key)]);
 }

@@ -4,6 +4,7 @@ using eldeDor.App;
 using eldeDor.Browser;
 using eldeDor.Storage;
 using eldeDor.Ui;
+using static eldeDor.Tests.TestProfile;
 
 namespace eldeDor.Tests;
 
@@ -22,41 +23,28 @@ public class WindowTests : IDisposable
             d.CurrentZoomLevel = 0;
         });
         _app = new BrowserAppContext([]);
-        Pump(() => Window.Active is { IsLoading: false, Url: "eldedor://about/" } tab && tab.Control.Text.Length > 0);
+        WaitFor(() => Window.Active is { IsLoading: false, Url: "eldedor://about/" } tab && tab.Control.Text.Length > 0);
     }
 
     public void Dispose()
     {
         _app.ExitAll();
-        Pump(() => !_app.Windows.Any());
+        WaitFor(() => !_app.Windows.Any());
     }
 
     private MainWindow Window => _app.Windows.First();
-
-    internal static void Pump(Func<bool> until, int seconds = 20)
-    {
-        for (var i = 0; i < seconds * 50 && !until(); i++)
-        {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
-        Assert.True(until());
-    }
-
-    private static T Find<T>(Control root, Func<T, bool> match) where T : Control =>
-        root is T found && match(found) ? found : root.Controls.Cast<Control>().Select(c => Find(c, match)).FirstOrDefault(c => c is not null)!;
 
     /// <summary>Types into the address field and presses Enter, as a user does.</summary>
     private void Type(MainWindow window, string text)
     {
         var box = Find<TextBox>(window, b => b.AccessibleName == "Address and search");
         box.Text = text;
-        typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(box, [new KeyEventArgs(Keys.Enter)]);
+        Press(box, Keys.Enter);
     }
 
     private void Shown(string url)
     {
-        Pump(() => Settled(Window.Active!, url));
+        WaitFor(() => Settled(Window.Active!, url));
         Application.DoEvents();
         Assert.NotEmpty(Window.Active!.Control.Text);
     }
@@ -75,7 +63,7 @@ public class WindowTests : IDisposable
         try
         {
             Type(Window, "two words");
-            Pump(() => Window.Active!.Url == "http://127.0.0.1:9/?q=two%20words" && Window.Active.Title == "Cannot open page");
+            WaitFor(() => Window.Active!.Url == "http://127.0.0.1:9/?q=two%20words" && Window.Active.Title == "Cannot open page");
         }
         finally { Vault.Current.Update(d => d.Settings.SearchTemplate = "https://duckduckgo.com/?q={q}"); }
     }
@@ -91,7 +79,7 @@ public class WindowTests : IDisposable
         Shown("eldedor://bookmarks/");
         var kept = BookmarkStore.Add("Reloaded", "https://reloaded.example/", BookmarkStore.RootId);
         Window.RunShortcut(ShortcutAction.Reload);
-        Pump(() => Window.Active!.Control.Text.Contains("Reloaded"));
+        WaitFor(() => Window.Active!.Control.Text.Contains("Reloaded"));
         BookmarkStore.Remove(kept);
     }
 
@@ -123,11 +111,11 @@ public class WindowTests : IDisposable
         Window.RunShortcut(ShortcutAction.NewPrivateWindow);
         var secret = _app.Windows.Single(w => w.IsPrivate);
         Type(secret, server.Url);
-        Pump(() => secret.Active is { IsLoading: false, Title: "secret" });
+        WaitFor(() => secret.Active is { IsLoading: false, Title: "secret" });
         Assert.DoesNotContain(HistoryStore.Current.Recent(1000), e => e.Url == server.Url);
 
         secret.RunShortcut(ShortcutAction.History);
-        Pump(() => _app.Windows.Count() == 3);
+        WaitFor(() => _app.Windows.Count() == 3);
         Assert.Equal("eldedor://history/", _app.Windows.Last(w => !w.IsPrivate).Active!.Url);
         Window.RunShortcut(ShortcutAction.NewWindow);
         Assert.Equal(4, _app.Windows.Count());
@@ -178,7 +166,7 @@ public class WindowTests : IDisposable
     {
         using var server = Serve("<title>Worth keeping</title>keep me");
         Type(Window, server.Url);
-        Pump(() => Window.Active is { IsLoading: false, Title: "Worth keeping" });
+        WaitFor(() => Window.Active is { IsLoading: false, Title: "Worth keeping" });
         BookmarkStore.SetBarVisible(true);
         TestProfile.OnDialog("Add bookmark", dialog =>
         {
@@ -190,7 +178,7 @@ public class WindowTests : IDisposable
         var kept = BookmarkStore.FindByUrl(server.Url);
         Assert.Equal("Worth keeping", kept.Title);
         Assert.Contains(BookmarkStore.BarItems(), n => n.Id == kept.Id);
-        Pump(() => Find<BookmarksBar>(Window, _ => true).Visible);
+        WaitFor(() => Find<BookmarksBar>(Window, _ => true).Visible);
 
         Answer("Edit bookmark", "Remove");
         Window.RunShortcut(ShortcutAction.AddBookmark);
@@ -204,9 +192,9 @@ public class WindowTests : IDisposable
         Window.RunShortcut(ShortcutAction.NewTab);
         Window.SelectTab(0);
         Type(Window, server.Url);
-        Pump(() => Window.TabCount == 3);
+        WaitFor(() => Window.TabCount == 3);
         Window.SelectTab(1);
-        Pump(() => Window.Active!.Control.Text == "popped ");
+        WaitFor(() => Window.Active!.Control.Text == "popped ");
     }
 
     [Fact]
@@ -216,9 +204,9 @@ public class WindowTests : IDisposable
         Vault.Current.Update(d => d.Settings.LocationEnabled = true);
         Type(Window, server.Url);
         var bar = Find<PermissionBar>(Window, _ => true);
-        Pump(() => bar.Visible);
+        WaitFor(() => bar.Visible);
         Find<Button>(bar, b => b.Text == "Always").PerformClick();
-        Pump(() => Window.Active!.Title == "code 2");
+        WaitFor(() => Window.Active!.Title == "code 2");
         Assert.True(Vault.Current.LocationDecision(server.Url.TrimEnd('/')));
         Assert.False(bar.Visible);
     }
@@ -229,12 +217,12 @@ public class WindowTests : IDisposable
         using var server = Serve("<title>links</title><script>location.href = 'eldetest:hello';</script>");
         Type(Window, server.Url);
         var bar = Find<AppLinkBar>(Window, _ => true);
-        Pump(() => bar.Visible);
+        WaitFor(() => bar.Visible);
         Assert.Equal("eldetest", Window.Active!.PendingAppLink!.App);
         Find<Button>(bar, b => b.Text == "Cancel").PerformClick();
         Assert.False(bar.Visible);
         Window.RunShortcut(ShortcutAction.Reload);
-        Pump(() => bar.Visible);
+        WaitFor(() => bar.Visible);
         Find<Button>(bar, b => b.Text == "Open").PerformClick();
         Assert.False(bar.Visible);
         TestProfile.WaitOpened("eldetest:hello");
@@ -249,7 +237,7 @@ public class WindowTests : IDisposable
         Window.RunShortcut(ShortcutAction.NewTab);
         Window.SelectTab(1);
         _app.ExitAll();
-        Pump(() => !_app.Windows.Any());
+        WaitFor(() => !_app.Windows.Any());
 
         _app = new BrowserAppContext([]);
         var restored = Assert.Single(_app.Windows);
@@ -284,7 +272,7 @@ public class WindowTests : IDisposable
         box.Text = "Version";
         Window.RunShortcut(ShortcutAction.FindNext);
         Window.RunShortcut(ShortcutAction.FindPrev);
-        typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(box, [new KeyEventArgs(Keys.Escape)]);
+        Press(box, Keys.Escape);
         Assert.False(find.Visible);
     }
 
@@ -295,7 +283,7 @@ public class WindowTests : IDisposable
         var pane = Find<PasswordsPane>(Window, _ => true);
         Assert.True(pane.Parent!.Visible);
         Find<Button>(pane, b => b.Text == "✕").PerformClick();
-        Pump(() => pane.IsDisposed);
+        WaitFor(() => pane.IsDisposed);
     }
 
     [Fact]
@@ -307,12 +295,12 @@ public class WindowTests : IDisposable
         Assert.True(warning.Visible);
         Find<Button>(warning, b => b.Text == "Cancel").PerformClick();
         Assert.False(warning.Visible);
-        Pump(() => Settled(tab, "about:blank"));
+        WaitFor(() => Settled(tab, "about:blank"));
 
         Window.AskCertificate(tab, "https://self-signed.example/");
         Find<Button>(warning, b => b.Text == "Proceed").PerformClick();
         Assert.False(warning.Visible);
-        Pump(() => tab.Url == "https://self-signed.example/");
+        WaitFor(() => tab.Url == "https://self-signed.example/");
         Vault.Current.Update(d => d.Settings.AllowInvalidCertificates = true);
         try { Assert.False(CertificatePolicy.MustAsk(tab, "https://self-signed.example/")); }
         finally { Vault.Current.Update(d => d.Settings.AllowInvalidCertificates = false); }
