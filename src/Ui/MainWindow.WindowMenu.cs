@@ -369,6 +369,8 @@ internal sealed partial class MainWindow
 
         // A popup is not a child of the content panel.
         if (!tab.IsPopup) _content.Controls.Remove(tab.Control);
+        // Windows moves the focus off a removed control, so the window's keys still arrive; Mono leaves it there.
+        if (tab.Control.Focused) Focus();
         tab.Dispose();
 
         if (_tabs.Count == 0)

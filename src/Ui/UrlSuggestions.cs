@@ -146,7 +146,7 @@ internal sealed class UrlSuggestions : IDisposable
     {
         // The page may be taking the focus, or the list itself —
         // either way the address is not being edited any more.
-        if (!_list.Focused)
+        if (!_list.ContainsFocus)
         {
             Hide();
         }

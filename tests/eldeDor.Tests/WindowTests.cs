@@ -69,6 +69,68 @@ public class WindowTests : IDisposable
     }
 
     [Fact]
+    public void ASuggestionIsTakenWithDownAndEnterOrWithAClick()
+    {
+        using var first = Serve("<title>first</title>one");
+        using var second = Serve("<title>second</title>two");
+        Type(Window, first.Url);
+        Shown(first.Url);
+        Type(Window, second.Url);
+        Shown(second.Url);
+        var box = Find<TextBox>(Window, b => b.AccessibleName == "Address and search");
+        var list = Find<ListBox>(Window, _ => true);
+        void Suggest(string url)
+        {
+            box.Focus();
+            box.Text = url.Substring("http://".Length, url.Length - "http://".Length - 1);
+            WaitFor(() => list.Visible && list.Items.Count == 1);
+            // The display is told that the list is up, before anything clicks it.
+            Application.DoEvents();
+        }
+
+        Suggest(first.Url);
+        Press(box, Keys.Down);
+        Press(list, Keys.Enter);
+        Shown(first.Url);
+
+        Suggest(second.Url);
+        Xdotool($"mousemove --window {list.Handle} 5 5 click 1");
+        Shown(second.Url);
+    }
+
+    [Fact]
+    public void CtrlWTwiceClosesTwoTabs()
+    {
+        Window.OpenHistory();
+        Window.OpenDownloads();
+        Shown("eldedor://downloads/");
+        // Where a click on the page leaves the focus.
+        Window.Active!.Control.Focus();
+        Application.AddMessageFilter(KeyLoop.Instance);
+        try
+        {
+            Xdotool($"windowfocus --sync {Window.Handle} key ctrl+w");
+            WaitFor(() => Window.TabCount == 2);
+            Xdotool("key ctrl+w");
+            WaitFor(() => Window.TabCount == 1);
+        }
+        finally { Application.RemoveMessageFilter(KeyLoop.Instance); }
+    }
+
+    /// <summary>Keys and clicks as the display delivers them: to the window under the pointer or with the focus, and on to its control.</summary>
+    private static void Xdotool(string arguments) =>
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdotool", arguments) { UseShellExecute = false })!.WaitForExit();
+
+    /// <summary>What the message loop does with a key and DoEvents does not: the focused control and its parents, the window's shortcuts among them, see it first.</summary>
+    private sealed class KeyLoop : IMessageFilter
+    {
+        internal static readonly KeyLoop Instance = new();
+
+        public bool PreFilterMessage(ref Message m) =>
+            m.Msg is 0x100 or 0x104 && Control.FromHandle(m.HWnd) is { } focused && focused.PreProcessMessage(ref m);
+    }
+
+    [Fact]
     public void BackForwardAndReloadMoveThroughTheTabsHistory()
     {
         Type(Window, "bookmarks");
