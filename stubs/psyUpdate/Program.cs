@@ -83,8 +83,9 @@ internal static class PsyUpdate
     /// <summary>Waits for the browser to exit, runs the staged installer into the install folder, and starts the browser again.</summary>
     private static int Apply(string installDir, string exe, string marker, int waitForPid)
     {
+        // Looked up again until it is gone: Mono's WaitForExit returns at once for a process that is not its child.
         if (waitForPid > 0)
-            try { Process.GetProcessById(waitForPid).WaitForExit(); }
+            try { while (true) { Process.GetProcessById(waitForPid).WaitForExit(); Thread.Sleep(200); } }
             catch (ArgumentException) { }
         var staged = JsonNode.Parse(File.ReadAllText(marker))!.AsObject();
         if ((bool?)staged["declined"] == true) return Refused;

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using eldeDor.App;
 using eldeDor.Headless;
 using eldeDor.Storage;
@@ -80,6 +81,21 @@ public sealed class UpdateTests : IDisposable
         Assert.Null(UpdateChecker.TakeApplyFailureToReport());
         Assert.False(UpdateChecker.CanInstall(UpdateChecker.PendingUpdate()));
         Assert.Null(Vault.Current.Read(d => d.UpdateApplyAttempted));
+    }
+
+    [Fact]
+    public async Task TheUpdaterInstallsOnlyOnceTheBrowserHasEnded()
+    {
+        using var browser = Process.Start(new ProcessStartInfo("sleep", "2") { UseShellExecute = false })!;
+        var ran = Path.Combine(Feed, "ran");
+        var setup = Path.Combine(Feed, "eldeDor_Setup.exe");
+        File.WriteAllText(setup, $"#!/bin/sh\nkill -0 {browser.Id} 2>/dev/null && echo running > '{ran}' || echo ended > '{ran}'\nexit 1\n");
+        Process.Start("chmod", $"+x \"{setup}\"")!.WaitForExit();
+        Manifest("9.4.0");
+        await UpdateChecker.CheckNowAsync();
+        using var apply = Process.Start(new ProcessStartInfo("mono", $"\"{Updater}\" --mode apply --exe eldeDor.exe --installDir \"{Feed}\" --waitForPid {browser.Id}") { UseShellExecute = false })!;
+        Assert.True(apply.WaitForExit(20000));
+        Assert.Equal("ended", File.ReadAllText(ran).Trim());
     }
 
     [Fact]
