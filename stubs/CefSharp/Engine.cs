@@ -354,15 +354,25 @@ namespace CefSharp.Internals
             return new(CefErrorCode.ConnectionRefused, e.Message);
         }
 
+        /// <summary>A new window the page asks for, by window.open or a link's target: the life span handler decides what becomes of it.</summary>
+        internal void Popup(string target)
+        {
+            if (target is null || Web.LifeSpanHandler is not { } life) return;
+            var noJs = false;
+            life.OnBeforePopup(Web, this, this, target, "", WindowOpenDisposition.NewForegroundTab, true, null, null, new BrowserSettings(), ref noJs, out _);
+        }
+
         // ---- downloads --------------------------------------------------------
 
-        public void StartDownload(string url) => Cef.Post(async () =>
+        public void StartDownload(string url) => Download(url, null);
+
+        internal void Download(string url, string suggested) => Cef.Post(async () =>
         {
-            try { await DownloadAsync(url, await FetchAsync(url, CancellationToken.None, download: true)); }
+            try { await DownloadAsync(url, await FetchAsync(url, CancellationToken.None, download: true), suggested); }
             catch (Exception e) { System.Diagnostics.Trace.WriteLine("cef stand-in: download " + e.Message); }
         });
 
-        private async Task DownloadAsync(string url, Fetched page)
+        private async Task DownloadAsync(string url, Fetched page, string suggested = null)
         {
             var handler = Web.DownloadHandler;
             using var response = page.Pending;
@@ -371,7 +381,7 @@ namespace CefSharp.Internals
             var item = new DownloadItem
             {
                 Id = Interlocked.Increment(ref _lastDownload), Url = url, OriginalUrl = url, MimeType = page.Mime, IsInProgress = true,
-                SuggestedFileName = name.Length > 0 ? Uri.UnescapeDataString(name) : Path.GetFileName(new Uri(url).LocalPath),
+                SuggestedFileName = name.Length > 0 ? Uri.UnescapeDataString(name) : suggested is { Length: > 0 } ? suggested : Path.GetFileName(new Uri(url).LocalPath),
                 TotalBytes = response?.Content.Headers.ContentLength ?? page.Body?.LongLength ?? -1,
             };
             var before = new Callbacks.BeforeDownloadCallback();
@@ -387,6 +397,17 @@ namespace CefSharp.Internals
             }
             item.FullPath = path;
             handler.OnDownloadUpdated(Web, this, item.Copy(), control);
+            // An error status interrupts the download before anything is written, with the server's reason.
+            item.InterruptReason = page.Status switch
+            {
+                < 400 => DownloadInterruptReason.None,
+                401 => DownloadInterruptReason.ServerUnauthorized,
+                403 => DownloadInterruptReason.ServerForbidden,
+                404 => DownloadInterruptReason.ServerBadContent,
+                _ => DownloadInterruptReason.ServerFailed,
+            };
+            item.IsInterrupted = item.InterruptReason != DownloadInterruptReason.None;
+            if (!item.IsInterrupted)
             try
             {
                 using (var source = response is null ? new MemoryStream(page.Body ?? []) : await response.Content.ReadAsStreamAsync())
@@ -394,7 +415,7 @@ namespace CefSharp.Internals
                 {
                     var buffer = new byte[64 * 1024];
                     var reported = Environment.TickCount;
-                    for (int read; (read = await source.ReadAsync(buffer, 0, buffer.Length)) > 0;)
+                    for (int read; (read = await Receive(source, buffer)) > 0;)
                     {
                         if (control.Cancelled) break;
                         await target.WriteAsync(buffer, 0, read);
@@ -412,10 +433,17 @@ namespace CefSharp.Internals
             catch (Exception e) when (e is IOException or HttpRequestException or UnauthorizedAccessException)
             {
                 item.IsInterrupted = true;
-                item.InterruptReason = e is HttpRequestException or IOException { Source: "System.Net.Http" } ? DownloadInterruptReason.NetworkFailed : DownloadInterruptReason.FileFailed;
+                item.InterruptReason = e is HttpRequestException ? DownloadInterruptReason.NetworkFailed : DownloadInterruptReason.FileFailed;
             }
             item.IsInProgress = false;
             handler.OnDownloadUpdated(Web, this, item.Copy(), control);
+        }
+
+        /// <summary>Reads the response: a failure here is the network's, not the file's.</summary>
+        private static async Task<int> Receive(Stream source, byte[] buffer)
+        {
+            try { return await source.ReadAsync(buffer, 0, buffer.Length); }
+            catch (Exception e) when (e is IOException or WebException) { throw new HttpRequestException(e.Message, e); }
         }
 
         // ---- scripts ----------------------------------------------------------
@@ -521,13 +549,7 @@ var window = this, self = this;
                 return ok ? input ?? "" : null;
             }
 
-            public void Open(string url)
-            {
-                var target = _engine.Resolve(url);
-                if (target is null || Web.LifeSpanHandler is not { } life) return;
-                var noJs = false;
-                life.OnBeforePopup(Web, _engine, _engine, target, "", WindowOpenDisposition.NewForegroundTab, true, null, null, new BrowserSettings(), ref noJs, out _);
-            }
+            public void Open(string url) => _engine.Popup(_engine.Resolve(url));
 
             /// <summary>There is no location device here: a granted request ends in "position unavailable".</summary>
             public void Locate(JsValue ok, JsValue fail)

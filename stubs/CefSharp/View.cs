@@ -15,6 +15,7 @@ namespace CefSharp.Internals
         internal Rectangle Bounds;
         internal string Text;
         internal string Href;
+        internal HtmlNode Link;
         internal Font Font;
         internal HtmlNode Field;
     }
@@ -38,14 +39,15 @@ namespace CefSharp.Internals
             int x = 8, y = 8, line = normal.Height;
 
             void Break() { if (x > 8) { x = 8; y += line + 4; line = normal.Height; } }
-            void Place(string text, Font font, string href, HtmlNode field, Size size)
+            void Place(string text, Font font, HtmlNode link, HtmlNode field, Size size)
             {
                 if (x > 8 && x + size.Width > width - 8) Break();
-                pieces.Add(new Piece { Bounds = new Rectangle(new Point(x, y), size), Text = text, Href = href, Font = font, Field = field });
+                var href = link is null ? null : engine.Resolve(link.GetAttributeValue("href", ""));
+                pieces.Add(new Piece { Bounds = new Rectangle(new Point(x, y), size), Text = text, Href = href, Link = link, Font = font, Field = field });
                 x += size.Width;
                 line = Math.Max(line, size.Height);
             }
-            void Walk(HtmlNode node, string href, Font font)
+            void Walk(HtmlNode node, HtmlNode link, Font font)
             {
                 switch (node.NodeType)
                 {
@@ -55,7 +57,7 @@ namespace CefSharp.Internals
                         foreach (var word in HtmlEntity.DeEntitize(node.InnerText).Split([' ', '\n', '\t', '\r'], StringSplitOptions.RemoveEmptyEntries))
                         {
                             var size = TextRenderer.MeasureText(g, word, font, Size.Empty, TextFormatFlags.NoPadding);
-                            Place(word + " ", font, href, null, new Size(size.Width + space, size.Height));
+                            Place(word + " ", font, link, null, new Size(size.Width + space, size.Height));
                         }
                         return;
                     case HtmlNodeType.Comment:
@@ -79,11 +81,11 @@ namespace CefSharp.Internals
                     return;
                 }
                 if (name.Length == 2 && name[0] == 'h' && char.IsDigit(name[1])) font = new Font(normal.FontFamily, normal.Size * (1.9f - 0.15f * (name[1] - '1')), FontStyle.Bold);
-                if (name == "a" && node.GetAttributeValue("href", null) is { } target) { href = engine.Resolve(target); font = new Font(font, font.Style | FontStyle.Underline); }
+                if (name == "a" && node.GetAttributeValue("href", null) is not null) { link = node; font = new Font(font, font.Style | FontStyle.Underline); }
                 if (name is "b" or "strong" or "th") font = new Font(font, font.Style | FontStyle.Bold);
                 var block = Blocks.Contains(name);
                 if (block) Break();
-                foreach (var child in node.ChildNodes) Walk(child, href, font);
+                foreach (var child in node.ChildNodes) Walk(child, link, font);
                 if (block) Break();
             }
             Walk(doc.DocumentNode, null, normal);
@@ -353,6 +355,9 @@ namespace CefSharp.Internals
             }
             if (e.Button != MouseButtons.Left) return;
             if (link.Href.StartsWith("javascript:", StringComparison.OrdinalIgnoreCase)) Engine.ExecuteJavaScriptAsync(Uri.UnescapeDataString(link.Href.Substring(11)));
+            // A download link is fetched to a file, under its own name when it gives one; a link to a new window goes the popup's way.
+            else if (link.Link.Attributes["download"] is { } download) Engine.Download(link.Href, download.Value);
+            else if (link.Link.GetAttributeValue("target", "").Equals("_blank", StringComparison.OrdinalIgnoreCase)) { var engine = Engine; Cef.Post(() => engine.Popup(link.Href)); }
             else Engine.Navigate(link.Href, true, true);
         }
 

@@ -124,12 +124,16 @@ public class EngineTests
         var body = Enumerable.Range(0, 200_000).Select(i => (byte)i).ToArray();
         _ = Task.Run(async () =>
         {
-            var context = await server.GetContextAsync();
-            context.Response.ContentType = "application/octet-stream";
-            context.Response.AddHeader("Content-Disposition", "attachment; filename=\"report.bin\"");
-            context.Response.ContentLength64 = body.Length;
-            await context.Response.OutputStream.WriteAsync(body, 0, body.Length);
-            context.Response.Close();
+            // Whole, then cut off part of the way.
+            foreach (var name in new[] { "report.bin", "cut.bin" })
+            {
+                var context = await server.GetContextAsync();
+                context.Response.ContentType = "application/octet-stream";
+                context.Response.AddHeader("Content-Disposition", $"attachment; filename=\"{name}\"");
+                context.Response.ContentLength64 = body.Length;
+                await context.Response.OutputStream.WriteAsync(body, 0, name == "cut.bin" ? 1000 : body.Length);
+                if (name == "cut.bin") context.Response.Abort(); else context.Response.Close();
+            }
         });
 
         using var tab = NewTab();
@@ -138,6 +142,9 @@ public class EngineTests
         {
             tab.Navigate($"http://127.0.0.1:{port}/report");
             TestProfile.WaitFor(() => DownloadCenter.Recent().Any(r => r.FileName == "report.bin" && r.State == DownloadState.Complete));
+            tab.Navigate($"http://127.0.0.1:{port}/cut");
+            TestProfile.WaitFor(() => DownloadCenter.Recent().Any(r => r.FileName == "cut.bin" && r.State == DownloadState.Failed));
+            Assert.Equal("The connection failed", DownloadCenter.Recent().First(r => r.FileName == "cut.bin").Reason);
         }
         finally { Vault.Current.Update(d => d.Settings.AskWhereToSaveDownloads = false); }
         var record = DownloadCenter.Recent().First(r => r.FileName == "report.bin");

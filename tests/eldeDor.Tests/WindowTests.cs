@@ -117,6 +117,28 @@ public class WindowTests : IDisposable
         finally { Application.RemoveMessageFilter(KeyLoop.Instance); }
     }
 
+    [Fact]
+    public void ALinkToANewWindowOpensATabAndADownloadLinkToNothingFails()
+    {
+        using var opener = Serve("<title>opener</title><a href='data:text/html,opened' target='_blank'>open</a>");
+        Type(Window, opener.Url);
+        Shown(opener.Url);
+        Xdotool($"mousemove --window {Window.Active!.Control.Handle} 12 12 click 1");
+        WaitFor(() => Window.TabCount == 2 && Window.Active!.Control.Text == "opened ");
+
+        using var gone = Serve("<title>gone</title><a href='/report.bin' download='kept.bin'>get</a>");
+        Window.SelectTab(0);
+        Type(Window, gone.Url);
+        Shown(gone.Url);
+        Xdotool($"mousemove --window {Window.Active!.Control.Handle} 12 12 click 1");
+        WaitFor(() => DownloadCenter.Recent().Any(r => r.Url == gone.Url + "report.bin" && r.State == DownloadState.Failed));
+        var record = DownloadCenter.Recent().First(r => r.Url == gone.Url + "report.bin");
+        // Under the link's own name, made unique beside what the Downloads folder holds.
+        Assert.StartsWith("kept", record.FileName);
+        Assert.Equal("The file is no longer there", record.Reason);
+        Assert.Equal(gone.Url, Window.Active.Url);
+    }
+
     /// <summary>Keys and clicks as the display delivers them: to the window under the pointer or with the focus, and on to its control.</summary>
     private static void Xdotool(string arguments) =>
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdotool", arguments) { UseShellExecute = false })!.WaitForExit();
@@ -391,7 +413,9 @@ public class WindowTests : IDisposable
                 {
                     var context = await _listener.GetContextAsync();
                     context.Response.ContentType = "text/html";
-                    await context.Response.OutputStream.WriteAsync(body, 0, body.Length);
+                    // The page is all there is.
+                    if (context.Request.Url.AbsolutePath != "/") context.Response.StatusCode = 404;
+                    else await context.Response.OutputStream.WriteAsync(body, 0, body.Length);
                     context.Response.Close();
                 }
             });
