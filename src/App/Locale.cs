@@ -7,13 +7,17 @@ internal sealed record Language(string Name, string Code, bool RightToLeft);
 
 /// <summary>
 /// The program's own texts. The English text is the key; <c>{name}</c> placeholders are filled
-/// from the named values. English is the one language listed.
+/// from the named values. Each other language's texts are an embedded table beside this file
+/// (<c>de.json</c>), English text to translation; a text the table lacks stays English.
 /// </summary>
 internal static class Locale
 {
-    internal static IReadOnlyList<Language> Languages { get; } = [new("English", "en", false)];
+    internal static IReadOnlyList<Language> Languages { get; } = [new("English", "en", false), new("German", "de", false)];
 
     internal static Language Current { get; private set; } = Languages[0];
+
+    /// <summary>The current language's table; empty for English.</summary>
+    private static IReadOnlyDictionary<string, string> _texts = new Dictionary<string, string>();
 
     internal static bool RightToLeft => Current.RightToLeft;
 
@@ -24,13 +28,25 @@ internal static class Locale
     internal static void Use(string name)
     {
         Current = Languages.FirstOrDefault(l => string.Equals(l.Name, name, StringComparison.OrdinalIgnoreCase)) ?? Languages[0];
+        _texts = Table(Current);
         Changed?.Invoke();
     }
 
     /// <summary>The language's name as written in that language.</summary>
-    internal static string ListedName(string name) => name;
+    internal static string ListedName(string name) =>
+        Languages.FirstOrDefault(l => l.Name == name) is { } language && Table(language).TryGetValue(name, out var own) ? own : name;
+
+    /// <summary>A language's texts from its embedded table, keyed by the English; English has none.</summary>
+    private static Dictionary<string, string> Table(Language language)
+    {
+        using var stream = typeof(Locale).Assembly.GetManifestResourceStream("eldeDor.App." + language.Code + ".json");
+        return stream is null ? [] : System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(stream) ?? [];
+    }
 
     internal static string T(string text, params (string Name, object Value)[] args) =>
+        Fill(_texts.TryGetValue(text, out var translated) ? translated : text, args);
+
+    private static string Fill(string text, (string Name, object Value)[] args) =>
         args.Length == 0 ? text : Regex.Replace(text, @"\{(\w+)\}", m =>
         {
             foreach (var (key, value) in args)

@@ -139,6 +139,47 @@ public class WindowTests : IDisposable
         Assert.Equal(gone.Url, Window.Active.Url);
     }
 
+    [Fact]
+    public void TheLanguageSavedInSettingsChangesTheWindowAndThePagesAtOnce()
+    {
+        Window.OpenSettings();
+        Shown("eldedor://settings/");
+        void Choose(string listed, string save)
+        {
+            var page = Window.Active!.Control;
+            var languages = Find<ComboBox>(page, c => c.AccessibleName == "language");
+            languages.SelectedIndex = languages.Items.IndexOf(listed);
+            Find<Button>(page, b => b.Text == save).PerformClick();
+            Shown("eldedor://settings/?saved=1");
+        }
+        string SettingsRow()
+        {
+            var menu = (ContextMenuStrip?)null;
+            // A menu closed a moment ago does not open again at once.
+            WaitFor(() =>
+            {
+                typeof(MainWindow).GetMethod("ShowWindowMenu", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(Window, [Rectangle.Empty]);
+                menu = (ContextMenuStrip?)typeof(MainWindow).GetField("_windowMenu", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Window);
+                return menu is { Visible: true };
+            });
+            var row = menu!.Items[5].Text;
+            menu.Close();
+            return row;
+        }
+
+        try
+        {
+            Choose("Deutsch", "Save");
+            Assert.Contains("Einstellungen", Window.Active!.Control.Text);
+            Assert.Equal("Einstellungen", SettingsRow());
+            Assert.Equal("German", Vault.Current.Settings.Language);
+            Choose("English", "Speichern");
+            Assert.Contains("Settings", Window.Active!.Control.Text);
+            Assert.Equal("Settings", SettingsRow());
+        }
+        finally { Vault.Current.Update(d => d.Settings.Language = "English"); Locale.Use("English"); }
+    }
+
     /// <summary>Keys and clicks as the display delivers them: to the window under the pointer or with the focus, and on to its control.</summary>
     private static void Xdotool(string arguments) =>
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdotool", arguments) { UseShellExecute = false })!.WaitForExit();
