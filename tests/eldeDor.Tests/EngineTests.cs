@@ -144,7 +144,9 @@ public class EngineTests
             TestProfile.WaitFor(() => DownloadCenter.Recent().Any(r => r.FileName == "report.bin" && r.State == DownloadState.Complete));
             tab.Navigate($"http://127.0.0.1:{port}/cut");
             TestProfile.WaitFor(() => DownloadCenter.Recent().Any(r => r.FileName == "cut.bin" && r.State == DownloadState.Failed));
-            Assert.Equal("The connection failed", DownloadCenter.Recent().First(r => r.FileName == "cut.bin").Reason);
+            var cut = DownloadCenter.Recent().First(r => r.FileName == "cut.bin");
+            Assert.Equal("The connection failed", cut.Reason);
+            DownloadCenter.Remove(cut.Id);
         }
         finally { Vault.Current.Update(d => d.Settings.AskWhereToSaveDownloads = false); }
         var record = DownloadCenter.Recent().First(r => r.FileName == "report.bin");

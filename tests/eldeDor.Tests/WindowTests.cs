@@ -136,6 +136,7 @@ public class WindowTests : IDisposable
         // Under the link's own name, made unique beside what the Downloads folder holds.
         Assert.StartsWith("kept", record.FileName);
         Assert.Equal("The file is no longer there", record.Reason);
+        DownloadCenter.Remove(record.Id);
         Assert.Equal(gone.Url, Window.Active.Url);
     }
 
