@@ -236,6 +236,17 @@ internal sealed partial class MainWindow : BorderlessForm, ITabHost
         base.OnLoad(e);
     }
 
+    // A modal dialog disables every window and enables them again when it ends. Windows then gives
+    // the focus back to the window that had it, and so its keys; Mono gives it to no control.
+    private bool _focusedBeforeModal;
+
+    protected override void OnEnabledChanged(EventArgs e)
+    {
+        base.OnEnabledChanged(e);
+        if (!Enabled) _focusedBeforeModal = ContainsFocus;
+        else if (_focusedBeforeModal && IsHandleCreated) BeginInvoke(() => (ActiveControl ?? this).Focus());
+    }
+
     private BrowserTab? _adopt;
 
     private void BuildLayout()

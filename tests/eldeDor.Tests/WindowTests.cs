@@ -298,14 +298,25 @@ public class WindowTests : IDisposable
         {
             // Filed at the top, where the bar shows it.
             Find<ComboBox>(dialog, _ => true).SelectedIndex = 0;
-            Find<Button>(dialog, b => b.Text == "Save").PerformClick();
+            Xdotool("key Return");
         });
-        Window.RunShortcut(ShortcutAction.AddBookmark);
+        Window.Active!.Control.Focus();
+        Application.AddMessageFilter(KeyLoop.Instance);
+        try
+        {
+            Xdotool($"windowfocus --sync {Window.Handle} key ctrl+d");
+            WaitFor(() => BookmarkStore.FindByUrl(server.Url) is not null);
+            // The window has its keys back once the dialog has closed.
+            Xdotool("key ctrl+t");
+            WaitFor(() => Window.TabCount == 2);
+        }
+        finally { Application.RemoveMessageFilter(KeyLoop.Instance); }
         var kept = BookmarkStore.FindByUrl(server.Url);
         Assert.Equal("Worth keeping", kept.Title);
         Assert.Contains(BookmarkStore.BarItems(), n => n.Id == kept.Id);
         WaitFor(() => Find<BookmarksBar>(Window, _ => true).Visible);
 
+        Window.SelectTab(0);
         Answer("Edit bookmark", "Remove");
         Window.RunShortcut(ShortcutAction.AddBookmark);
         Assert.Null(BookmarkStore.FindByUrl(server.Url));
