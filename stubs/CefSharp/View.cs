@@ -4,6 +4,7 @@
 // handler.
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using HtmlAgilityPack;
 using CefSharp.Internals;
 
@@ -18,6 +19,7 @@ namespace CefSharp.Internals
         internal HtmlNode Link;
         internal Font Font;
         internal HtmlNode Field;
+        internal Color? Fill;
     }
 
     /// <summary>Lays the document out a block a line and paints it.</summary>
@@ -76,8 +78,16 @@ namespace CefSharp.Internals
                         "input" when node.GetAttributeValue("type", "") is "submit" => TextRenderer.MeasureText(label, normal).Width + 24,
                         _ => Math.Min(260, width - 16),
                     };
-                    Place(label, normal, null, node, new Size(w, normal.Height + 8));
+                    // Tall enough for the field's own font (the view's, not zoomed): Mono draws no label on a button of 21 px or less.
+                    Place(label, normal, null, node, new Size(w, Math.Max(normal.Height, baseFont.Height) + 10));
                     x += 6;
+                    return;
+                }
+                // An empty element with a background colour (a colour swatch) is a block of that colour, a line high.
+                if (!node.HasChildNodes && Regex.Match(node.GetAttributeValue("style", ""), @"background(?:-color)?\s*:\s*(#[0-9a-f]{6})\b", RegexOptions.IgnoreCase) is { Success: true } fill)
+                {
+                    Place("", normal, link, null, new Size(normal.Height, normal.Height));
+                    pieces[pieces.Count - 1].Fill = ColorTranslator.FromHtml(fill.Groups[1].Value);
                     return;
                 }
                 if (name.Length == 2 && name[0] == 'h' && char.IsDigit(name[1])) font = new Font(normal.FontFamily, normal.Size * (1.9f - 0.15f * (name[1] - '1')), FontStyle.Bold);
@@ -104,6 +114,12 @@ namespace CefSharp.Internals
                 {
                     g.DrawRectangle(Pens.Gray, bounds.X, bounds.Y, bounds.Width - 1, bounds.Height - 1);
                     TextRenderer.DrawText(g, piece.Text, piece.Font, bounds, Color.Black, TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter);
+                    continue;
+                }
+                if (piece.Fill is { } colour)
+                {
+                    using (var brush = new SolidBrush(colour)) g.FillRectangle(brush, bounds);
+                    g.DrawRectangle(Pens.Gray, bounds.X, bounds.Y, bounds.Width - 1, bounds.Height - 1);
                     continue;
                 }
                 if (engine.FindTerm is { } term && piece.Text.IndexOf(term, StringComparison.OrdinalIgnoreCase) >= 0)
@@ -152,6 +168,7 @@ namespace CefSharp.Internals
         private List<Piece> _pieces = [];
         private readonly List<Control> _fields = [];
         private int _scroll;
+        private HtmlAgilityPack.HtmlDocument _shown;
         internal Engine Engine { get; private set; }
 
         /// <summary>A handle on the thread that makes views, for a view that has none yet (the engine thread makes none).</summary>
@@ -222,6 +239,8 @@ namespace CefSharp.Internals
         private void Relayout()
         {
             if (Engine is null || IsDisposed) return;
+            // A new document starts at its top; a relayout of the same one keeps its place.
+            if (_shown != Engine.Document) (_shown, _scroll) = (Engine.Document, 0);
             using (var g = IsHandleCreated ? CreateGraphics() : Graphics.FromHwnd(IntPtr.Zero)) _pieces = Painter.Layout(g, Engine, Math.Max(ClientSize.Width, 320), Font);
             // The text shown, for assistive tools and for anyone reading the view from code.
             Text = string.Concat(_pieces.Select(p => p.Text));
