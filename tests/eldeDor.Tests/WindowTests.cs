@@ -104,17 +104,13 @@ public class WindowTests : IDisposable
         Window.OpenHistory();
         Window.OpenDownloads();
         Shown("eldedor://downloads/");
-        // Where a click on the page leaves the focus.
-        Window.Active!.Control.Focus();
-        Application.AddMessageFilter(KeyLoop.Instance);
-        try
+        OnThePage(() =>
         {
-            Xdotool($"windowfocus --sync {Window.Handle} key ctrl+w");
+            Xdotool("key ctrl+w");
             WaitFor(() => Window.TabCount == 2);
             Xdotool("key ctrl+w");
             WaitFor(() => Window.TabCount == 1);
-        }
-        finally { Application.RemoveMessageFilter(KeyLoop.Instance); }
+        });
     }
 
     [Fact]
@@ -184,6 +180,19 @@ public class WindowTests : IDisposable
     /// <summary>Keys and clicks as the display delivers them: to the window under the pointer or with the focus, and on to its control.</summary>
     private static void Xdotool(string arguments) =>
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdotool", arguments) { UseShellExecute = false })!.WaitForExit();
+
+    /// <summary>Runs with the focus where a click on the page leaves it and the display's keys going to the window.</summary>
+    private void OnThePage(Action act)
+    {
+        Window.Active!.Control.Focus();
+        Application.AddMessageFilter(KeyLoop.Instance);
+        try
+        {
+            Xdotool($"windowfocus --sync {Window.Handle}");
+            act();
+        }
+        finally { Application.RemoveMessageFilter(KeyLoop.Instance); }
+    }
 
     /// <summary>What the message loop does with a key and DoEvents does not: the focused control and its parents, the window's shortcuts among them, see it first.</summary>
     private sealed class KeyLoop : IMessageFilter
@@ -300,17 +309,14 @@ public class WindowTests : IDisposable
             Find<ComboBox>(dialog, _ => true).SelectedIndex = 0;
             Xdotool("key Return");
         });
-        Window.Active!.Control.Focus();
-        Application.AddMessageFilter(KeyLoop.Instance);
-        try
+        OnThePage(() =>
         {
-            Xdotool($"windowfocus --sync {Window.Handle} key ctrl+d");
+            Xdotool("key ctrl+d");
             WaitFor(() => BookmarkStore.FindByUrl(server.Url) is not null);
             // The window has its keys back once the dialog has closed.
             Xdotool("key ctrl+t");
             WaitFor(() => Window.TabCount == 2);
-        }
-        finally { Application.RemoveMessageFilter(KeyLoop.Instance); }
+        });
         var kept = BookmarkStore.FindByUrl(server.Url);
         Assert.Equal("Worth keeping", kept.Title);
         Assert.Contains(BookmarkStore.BarItems(), n => n.Id == kept.Id);
