@@ -244,8 +244,11 @@ namespace CefSharp.Internals
             using (var g = IsHandleCreated ? CreateGraphics() : Graphics.FromHwnd(IntPtr.Zero)) _pieces = Painter.Layout(g, Engine, Math.Max(ClientSize.Width, 320), Font);
             // The text shown, for assistive tools and for anyone reading the view from code.
             Text = string.Concat(_pieces.Select(p => p.Text));
+            // A disposed field keeps the focus under Mono, and the window's keys with it: the view takes it.
+            var hadFocus = _fields.Any(f => f.ContainsFocus);
             foreach (var field in _fields) { Controls.Remove(field); field.Dispose(); }
             _fields.Clear();
+            if (hadFocus) Focus();
             foreach (var piece in _pieces.Where(p => p.Field is not null))
             {
                 var field = MakeField(piece);
