@@ -39,6 +39,7 @@ internal sealed class Instance
 
     private readonly FrameSink _sink;
     private readonly object _gate = new();
+    private int _evals;
     private readonly Queue<ConsoleEntry> _console = new();
     private readonly HashSet<TaskCompletionSource> _aborts = new();
     private readonly TaskCompletionSource<IBrowser> _created = new(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -368,7 +369,9 @@ internal sealed class Instance
 
         // The first call keeps the result as a remote object (returnByValue false), so promises
         // are awaited and replMode applies. The value is copied only in the second step, and every
-        // handle is placed in EvalGroup so that it can be released.
+        // handle is placed in a group of this call's own so that it can be released without
+        // taking the handle of another evaluation still being copied.
+        var group = EvalGroup + "-" + Interlocked.Increment(ref _evals).ToString(CultureInfo.InvariantCulture);
         var response = await GuardAsync(() => client.ExecuteDevToolsMethodAsync(
             "Runtime.evaluate",
             new Dictionary<string, object>
@@ -378,7 +381,7 @@ internal sealed class Instance
                 ["returnByValue"] = false,
                 ["replMode"] = true,
                 ["userGesture"] = true,
-                ["objectGroup"] = EvalGroup,
+                ["objectGroup"] = group,
             }),
             Remaining(),
             () => new HostError("timeout", $"No value within {timeoutMs.ToString(CultureInfo.InvariantCulture)} ms. The script may still be running.")).ConfigureAwait(false);
@@ -415,7 +418,7 @@ internal sealed class Instance
             {
                 var release = client.ExecuteDevToolsMethodAsync(
                     "Runtime.releaseObjectGroup",
-                    new Dictionary<string, object> { ["objectGroup"] = EvalGroup });
+                    new Dictionary<string, object> { ["objectGroup"] = group });
                 // The continuation reads t.Exception, so a failed release does not surface as an
                 // unobserved task exception.
                 release.ContinueWith(t => t.Exception, TaskScheduler.Default);

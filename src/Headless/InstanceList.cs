@@ -295,6 +295,13 @@ internal sealed class InstanceList : Control
     Capture = false;
   }
 
+  protected override void OnMouseCaptureChanged(EventArgs e)
+  {
+    base.OnMouseCaptureChanged(e);
+    // Capture lost mid-drag (another window took it) ends the drag, as the release would have.
+    _draggingThumb = false;
+  }
+
   protected override void OnMouseLeave(EventArgs e)
   {
     base.OnMouseLeave(e);

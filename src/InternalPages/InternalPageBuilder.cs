@@ -239,7 +239,7 @@ namespace eldeDor.InternalPages
         {
             // Zero visits is read as pinned or suggested only; a tile that has been visited always
             // shows its count.
-            if (tile.Visits == 0) return App.Locale.T("Pinned");
+            if (tile.Visits == 0) return App.Locale.T(tile.Pinned ? "Pinned" : "Suggested");
             return App.Locale.N("{count} visits · {when}", tile.Visits, ("when", Ago(tile.LastVisitUtc)));
         }
 

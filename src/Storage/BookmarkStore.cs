@@ -234,8 +234,8 @@ internal static partial class BookmarkStore {
             // Moving into the current folder is refused so the node does not jump to the end of
             // its list with no real change.
             if (ReferenceEquals(parent, dest)) return false;
-            // A folder carrying subfolders must not land where its own subtree would end up deeper than MaxDepth.
-            if (DepthOf(dest) + 1 + HeightOf(node) > MaxDepth) return false;
+            // A folder carrying subfolders must not land where its own subtree would reach MaxDepth, which Insert refuses too.
+            if (DepthOf(dest) + 1 + HeightOf(node) >= MaxDepth) return false;
             parent.Children.Remove(node);
             dest.Children.Add(node);
             MarkDirty();

@@ -25,6 +25,7 @@ internal sealed class HistoryStore
     internal static HistoryStore Current => Instance.Value;
 
     private readonly object _gate = new();
+    private readonly object _saveGate = new();
     /// <summary>
     /// Keys compare case-insensitively, so two URLs differing only in letter case are recorded as
     /// one entry.
@@ -369,30 +370,35 @@ internal sealed class HistoryStore
         // The limit is read outside the lock so the vault is not touched while _gate is held.
         var limit = Vault.Current.Settings.MaxHistory;
 
-        lock (_gate)
+        // One save at a time, each taking its snapshot after the last one was written, so an older
+        // snapshot never overwrites a newer one and two saves never share the temp file.
+        lock (_saveGate)
         {
-            if (!_dirty) return;
-            _dirty = false;
-            // Disarms any pending tick, since this flush already takes in every change made so
-            // far.
-            _flushTimer.Change(Timeout.Infinite, Timeout.Infinite);
-
-            if (_byUrl.Count > limit)
+            lock (_gate)
             {
-                // Oldest by last visit go first; with 1,005 entries and a limit of 1,000, the five
-                // least recently visited are dropped. The list is materialised before removing, as
-                // the dictionary cannot change while enumerated.
-                foreach (var old in _byUrl.Values.OrderBy(e => e.LastVisitUtc).Take(_byUrl.Count - limit).Select(e => e.Url).ToList())
-                    _byUrl.Remove(old);
+                if (!_dirty) return;
+                _dirty = false;
+                // Disarms any pending tick, since this flush already takes in every change made so
+                // far.
+                _flushTimer.Change(Timeout.Infinite, Timeout.Infinite);
+
+                if (_byUrl.Count > limit)
+                {
+                    // Oldest by last visit go first; with 1,005 entries and a limit of 1,000, the five
+                    // least recently visited are dropped. The list is materialised before removing, as
+                    // the dictionary cannot change while enumerated.
+                    foreach (var old in _byUrl.Values.OrderBy(e => e.LastVisitUtc).Take(_byUrl.Count - limit).Select(e => e.Url).ToList())
+                        _byUrl.Remove(old);
+                }
+
+                // The snapshot is built under the lock and saved outside it, so recording is not
+                // blocked by encryption and disk IO.
+                snapshot = new HistoryData { Entries = [.. _byUrl.Values.OrderBy(e => e.LastVisitUtc)] };
             }
 
-            // The snapshot is built under the lock and saved outside it, so recording is not
-            // blocked by encryption and disk IO.
-            snapshot = new HistoryData { Entries = [.. _byUrl.Values.OrderBy(e => e.LastVisitUtc)] };
+            try { ProtectedJsonFile.Save(AppInfo.HistoryPath, snapshot); }
+            catch (IOException) { lock (_gate) _dirty = true; }
         }
-
-        try { ProtectedJsonFile.Save(AppInfo.HistoryPath, snapshot); }
-        catch (IOException) { lock (_gate) _dirty = true; }
     }
 
     /// <summary>One host, fully aggregated, ready to become a row.</summary>

@@ -325,8 +325,6 @@ internal sealed partial class Vault
 			return;
 		lock (_gate)
 		{
-			// Pinning supersedes the earlier decision not to show this site.
-			_data.DashboardIgnored.RemoveAll(s => Same(s, site));
 			var existing = _data.DashboardPins.FirstOrDefault(p => Same(p.Site, site));
 			// A pin that already exists is updated in place. It keeps its position and does not
 			// count against MaxPins.
@@ -342,6 +340,8 @@ internal sealed partial class Vault
 					return;
 				_data.DashboardPins.Add(new DashboardPin { Site = site, Url = url, Title = title });
 			}
+			// Pinning supersedes the earlier decision not to show this site; a refused pin leaves it.
+			_data.DashboardIgnored.RemoveAll(s => Same(s, site));
 			MarkDirty();
 		}
 	}

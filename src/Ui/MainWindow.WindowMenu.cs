@@ -382,8 +382,10 @@ internal sealed partial class MainWindow
 
         // Callers that close several tabs skip reselecting and select once at the end.
         if (!reselect) return;
+        // Closing another tab keeps the one shown; closing the shown one shows its neighbour.
+        var next = index == _active ? Math.Min(index, _tabs.Count - 1) : _active > index ? _active - 1 : _active;
         _active = -1;
-        SelectTab(Math.Min(index, _tabs.Count - 1));
+        SelectTab(next);
     }
 
     private void MoveTab(int from, int to)

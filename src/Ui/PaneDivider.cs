@@ -75,6 +75,15 @@ namespace eldeDor.Ui
             Moved?.Invoke();
         }
 
+        protected override void OnMouseCaptureChanged(EventArgs e)
+        {
+            base.OnMouseCaptureChanged(e);
+            // Capture lost mid-drag (another window took it) ends the drag as the release does.
+            if (!_dragging) return;
+            _dragging = false;
+            Moved?.Invoke();
+        }
+
         protected override void OnMouseEnter(EventArgs e)
         {
             base.OnMouseEnter(e);

@@ -128,8 +128,12 @@ namespace eldeDor.Ui
                 if (Sequence() == _ours)
                     Clipboard.Clear();
             }
-            catch (System.Runtime.InteropServices.ExternalException) { }
-            // Reset even when the clear failed, so it is never retried later.
+            catch (System.Runtime.InteropServices.ExternalException)
+            {
+                // Another process held the clipboard: the secret is still there, so try again later.
+                _timer?.Start();
+                return;
+            }
             _ours = 0;
             _text = null;
         }

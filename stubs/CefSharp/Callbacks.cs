@@ -142,11 +142,11 @@ namespace CefSharp.DevTools
             switch (method)
             {
                 case "Runtime.evaluate":
-                    return _engine.Evaluate(Get("expression", ""), Get("awaitPromise", false), Get("returnByValue", false));
+                    return _engine.Evaluate(Get("expression", ""), Get("awaitPromise", false), Get("returnByValue", false), Get("objectGroup", ""));
                 case "Runtime.callFunctionOn":
                     return _engine.CallOn(Get("objectId", ""), Get("returnByValue", false));
                 case "Runtime.releaseObjectGroup":
-                    _engine.ReleaseObjects();
+                    _engine.ReleaseObjects(Get("objectGroup", ""));
                     return new JsonObject();
                 case "Emulation.setFocusEmulationEnabled":
                     return new JsonObject();

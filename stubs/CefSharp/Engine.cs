@@ -569,7 +569,7 @@ var window = this, self = this;
 
         // ---- DevTools ---------------------------------------------------------
 
-        internal System.Text.Json.Nodes.JsonObject Evaluate(string expression, bool awaitPromise, bool returnByValue)
+        internal System.Text.Json.Nodes.JsonObject Evaluate(string expression, bool awaitPromise, bool returnByValue, string group)
         {
             JsValue value;
             try
@@ -586,7 +586,7 @@ var window = this, self = this;
                 if (e.Error.IsString()) exception["value"] = e.Error.AsString();
                 return new() { ["exceptionDetails"] = new System.Text.Json.Nodes.JsonObject { ["text"] = "Uncaught", ["exception"] = exception } };
             }
-            return new() { ["result"] = Describe(value, returnByValue) };
+            return new() { ["result"] = Describe(value, returnByValue, group) };
         }
 
         internal System.Text.Json.Nodes.JsonObject CallOn(string objectId, bool returnByValue) =>
@@ -594,9 +594,13 @@ var window = this, self = this;
                 ? new() { ["result"] = Describe(value, returnByValue) }
                 : throw new InvalidOperationException("Could not find object with given id");
 
-        internal void ReleaseObjects() => _objects.Clear();
+        /// <summary>Releases the handles made under this object group, and only those.</summary>
+        internal void ReleaseObjects(string group)
+        {
+            foreach (var id in _objects.Keys.Where(k => k.StartsWith(group + "/", StringComparison.Ordinal)).ToList()) _objects.Remove(id);
+        }
 
-        private System.Text.Json.Nodes.JsonObject Describe(JsValue value, bool byValue)
+        private System.Text.Json.Nodes.JsonObject Describe(JsValue value, bool byValue, string group = "")
         {
             var result = new System.Text.Json.Nodes.JsonObject();
             if (value.IsUndefined()) { result["type"] = "undefined"; return result; }
@@ -612,7 +616,7 @@ var window = this, self = this;
             if (value.IsSymbol()) return result;
             if (value.IsObject() && !byValue)
             {
-                var id = "obj-" + Guid.NewGuid().ToString("N");
+                var id = group + "/obj-" + Guid.NewGuid().ToString("N");
                 _objects[id] = value;
                 result["objectId"] = id;
                 return result;

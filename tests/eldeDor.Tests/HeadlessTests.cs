@@ -117,6 +117,15 @@ public sealed class HeadlessTests : IDisposable
 
         Assert.Equal("{\"a\":[1,\"two\"]}", Eval("({a: [1, 'two']})")["result"]!["value"]!.ToJsonString());
         Assert.Null(((JsonObject)Eval("undefined")["result"]!)["value"]);
+
+        // A second evaluation is made while the first copies its value, and copies its own after the first has released its handles.
+        string Request(string script) => new JsonObject { ["id"] = ++_id, ["op"] = "eval", ["instance"] = id, ["script"] = script }.ToJsonString();
+        var copying = Encoding.UTF8.GetBytes(Request("({toJSON: function () { var t = Date.now(); while (Date.now() - t < 400); return 'first'; }})") + "\n");
+        _pipe.Write(copying, 0, copying.Length);
+        Thread.Sleep(150);
+        var answers = new[] { Raw(Request("(function () { var t = Date.now(); while (Date.now() - t < 400); return {second: 2}; })()")), (JsonObject)JsonNode.Parse(_reader.ReadLine()!)! };
+        Assert.Equal(["\"first\"", "{\"second\":2}"], answers.OrderBy(a => (int)a["id"]!).Select(a => a["result"]?["value"]?.ToJsonString()));
+
         var thrown = Eval("function f() { throw new Error('boom'); } f()")["error"]!;
         Assert.Equal(("exception", "Error: boom"), ((string)thrown["code"]!, (string)thrown["message"]!));
         Assert.Contains("at f", (string)thrown["stack"]!);

@@ -237,6 +237,10 @@ public class WindowTests : IDisposable
         Assert.Equal(0, Window.IndexOf(Window.Active!));
         Window.RunShortcut(ShortcutAction.SelectLastTab);
         Assert.Equal(1, Window.IndexOf(Window.Active!));
+        // A tab closed from the strip while another is shown leaves that one shown.
+        Window.RunShortcut(ShortcutAction.NewTab);
+        Window.CloseTab(0);
+        Assert.Equal(("about:blank", 2), (Window.Active!.Url, Window.TabCount));
     }
 
     [Fact]
