@@ -128,12 +128,8 @@ namespace eldeDor.Ui
                 if (Sequence() == _ours)
                     Clipboard.Clear();
             }
-            catch (System.Runtime.InteropServices.ExternalException)
-            {
-                // Another process held the clipboard: the secret is still there, so try again later.
-                _timer?.Start();
-                return;
-            }
+            catch (System.Runtime.InteropServices.ExternalException) { }
+            // Reset even when the clear failed, so it is never retried later.
             _ours = 0;
             _text = null;
         }
