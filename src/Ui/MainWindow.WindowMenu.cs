@@ -78,8 +78,10 @@ internal sealed partial class MainWindow
     {
         if (index < 0 || index >= _tabs.Count) return;
         for (var i = _tabs.Count - 1; i > index; i--) CloseTab(i, reselect: false);
+        // The shown tab stays when it lies left of those closed; else the clicked tab is shown.
+        var next = _active < index ? _active : index;
         _active = -1;
-        SelectTab(index);
+        SelectTab(next);
     }
 
     // ---- tabs ----------------------------------------------------------

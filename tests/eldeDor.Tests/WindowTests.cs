@@ -404,6 +404,11 @@ public class WindowTests : IDisposable
         var menu = (ContextMenuStrip)typeof(MainWindow).GetField("_tabMenu", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Window)!;
         menu.Items.Cast<ToolStripItem>().Single(i => i.Text == "Close tabs to the right").PerformClick();
         Assert.Equal((2, 1), (Window.TabCount, Window.IndexOf(Window.Active!)));
+        // The shown tab stays when it lies left of those closed.
+        for (var i = 0; i < 2; i++) Window.RunShortcut(ShortcutAction.NewTab);
+        Window.SelectTab(0);
+        menu.Items.Cast<ToolStripItem>().Single(i => i.Text == "Close tabs to the right").PerformClick();
+        Assert.Equal((2, 0), (Window.TabCount, Window.IndexOf(Window.Active!)));
         menu.Items.Cast<ToolStripItem>().Single(i => i.Text == "Close other tabs").PerformClick();
         Assert.Equal(1, Window.TabCount);
         Assert.Equal("about:blank", Window.Active!.Url);
