@@ -462,11 +462,11 @@ internal static class UpdateChecker
 
                 // The manifest line names the release this check is about; a later download line means
                 // that release is being fetched.
-                const string prepared = "INFO: Manifest ";
-                var at = e.Data.IndexOf(prepared, StringComparison.Ordinal);
+                const string manifestPrefix = "INFO: Manifest ";
+                var at = e.Data.IndexOf(manifestPrefix, StringComparison.Ordinal);
                 if (at >= 0)
                 {
-                    var rest = e.Data[(at + prepared.Length)..];
+                    var rest = e.Data[(at + manifestPrefix.Length)..];
                     var comma = rest.IndexOf(',');
                     // A manifest line with no comma, or with the comma first, clears the name, so
                     // a later download line is not attributed to an earlier release.

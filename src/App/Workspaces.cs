@@ -40,7 +40,8 @@ internal static class Workspaces
     /// </summary>
     private static readonly Lazy<IVirtualDesktopManager?> Manager = new(CreateManager, LazyThreadSafetyMode.ExecutionAndPublication);
 
-    private static IVirtualDesktopManager? CreateManager(){
+    private static IVirtualDesktopManager? CreateManager()
+    {
         try
         {
             Type? type = Type.GetTypeFromCLSID(VirtualDesktopManagerClass);
@@ -58,7 +59,8 @@ internal static class Workspaces
     /// True when the answer can not be had -- there is no COM, or the window is one Windows does not track -- because "not here" is
     /// what leads to a second window being opened, and that is the outcome the caller is trying NOT to produce.
     /// </remarks>
-    internal static bool IsOnCurrentWorkspace(IntPtr window){
+    internal static bool IsOnCurrentWorkspace(IntPtr window)
+    {
         IVirtualDesktopManager? m = Manager.Value;
         // A null handle has nothing to ask about, so it gets the same answer as an unavailable
         // manager.
@@ -77,7 +79,8 @@ internal static class Workspaces
     /// SetForegroundWindow alone is refused when the calling thread is not the one in the foreground. The way round that is
     /// AttachThreadInput to the thread that IS in the foreground, and detaching again straight away.
     /// </remarks>
-    internal static void Activate(IntPtr window){
+    internal static void Activate(IntPtr window)
+    {
         if (window == IntPtr.Zero) return;
         // Without user32 (X11) the form itself is restored and brought forward.
         try { if (IsIconic(window)) ShowWindow(window, SW_RESTORE); }
@@ -91,19 +94,18 @@ internal static class Workspaces
         // A minimised window is restored first, because bringing it forward alone would leave it
         // minimised.
         if (SetForegroundWindow(window)) return;
-        // This is a thread ID, despite the name. Passing null for the process pointer asks for the
-        // thread only.
-        uint foregroundProcess = GetWindowThreadProcessId(GetForegroundWindow(), IntPtr.Zero);
+        // Passing null for the process pointer asks for the thread only.
+        uint foregroundThread = GetWindowThreadProcessId(GetForegroundWindow(), IntPtr.Zero);
         uint here = GetCurrentThreadId();
         // There is nothing to attach to when no window is in the foreground, and attaching to the
         // calling thread itself would do nothing.
-        if (foregroundProcess == 0 || foregroundProcess == here) return;
-        if (!AttachThreadInput(here, foregroundProcess, true)) return;
+        if (foregroundThread == 0 || foregroundThread == here) return;
+        if (!AttachThreadInput(here, foregroundThread, true)) return;
         try
         {
             SetForegroundWindow(window);
             BringWindowToTop(window);
         }
-        finally { AttachThreadInput(here, foregroundProcess, false); }
+        finally { AttachThreadInput(here, foregroundThread, false); }
     }
 }
