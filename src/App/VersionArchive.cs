@@ -82,11 +82,12 @@ internal static class VersionArchive
     /// <remarks>
     /// A single "MB" reads badly once there are several versions or the number is a gigabyte, so the unit is chosen by size.
     /// </remarks>
-    internal static string Describe(long bytes){
+    internal static string Describe(long bytes)
+    {
         const long KB = 1024, MB = 1024 * KB, GB = 1024 * MB;
         // For example, 1610612736 bytes reads "1.5 GB", and 5242880 bytes reads "5 MB".
-        if (bytes >= GB) return Locale.T("{size} GB", ("size", (bytes / 1024.0 / 1024 / 1024).ToString("0.#")));
-        else if (bytes >= MB) return Locale.T("{size} MB", ("size", (bytes / 1024.0 / 1024).ToString("0")));
+        if (bytes >= GB) return Locale.T("{size} GB", ("size", ((double)bytes / GB).ToString("0.#")));
+        else if (bytes >= MB) return Locale.T("{size} MB", ("size", ((double)bytes / MB).ToString("0")));
         else return Locale.T("{size} KB", ("size", Math.Max(1, bytes / KB).ToString()));
     }
 }
