@@ -19,7 +19,8 @@ internal static class VersionArchive
     /// should not mean downloading it again. And copying means a failure to archive costs nothing: the install goes ahead regardless.
     /// A version we already hold is left alone, because the same installer can arrive more than once and the copy that is there is good.
     /// </remarks>
-    internal static void Capture(string setupPath){
+    internal static void Capture(string setupPath)
+    {
         // Nothing is kept while archiving is off, and a blank path has no file to copy.
         if (!Enabled || string.IsNullOrWhiteSpace(setupPath)) return;
         try
@@ -38,7 +39,8 @@ internal static class VersionArchive
     }
 
     /// <summary>How much is being kept, for the settings page.</summary>
-    internal static (int Count, long Bytes) Contents(){
+    internal static (int Count, long Bytes) Contents()
+    {
         try
         {
             // No folder yet means nothing is kept, which is reported as zero rather than as an
@@ -52,7 +54,8 @@ internal static class VersionArchive
     }
 
     /// <summary>Removes everything that is kept.</summary>
-    internal static void Purge(){
+    internal static void Purge()
+    {
         try
         {
             if (!System.IO.Directory.Exists(Directory)) return;
@@ -67,7 +70,8 @@ internal static class VersionArchive
     }
 
     /// <summary>Opens the kept installers in the file manager, so a version can be put back by hand.</summary>
-    internal static void Reveal(){
+    internal static void Reveal()
+    {
         try
         {
             // The folder is created first so there is always something for the file manager to
