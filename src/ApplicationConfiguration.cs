@@ -1,6 +1,3 @@
-using eldeDor.App;
-using System.Runtime.Versioning;
-
 namespace eldeDor
 {
     /// <summary>
