@@ -327,7 +327,7 @@ internal static partial class DownloadCenter
                 return null;
             }
             // Only addresses that can be downloaded again are retried.
-            if (!UrlHelper.IsDownloadable(record.Url))
+            if (!UrlHelper.IsWebAddress(record.Url))
             {
                 return null;
             }

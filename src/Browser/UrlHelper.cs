@@ -27,8 +27,8 @@ internal static class UrlHelper
         "view-source",
     };
 
-    // External addresses that may be handed to the operating system.
-    internal static bool IsDownloadable(string? url)
+    // An absolute http or https address.
+    internal static bool IsWebAddress(string? url)
     {
         return Uri.TryCreate(url, UriKind.Absolute, out Uri? uri) &&
             (uri.Scheme.Equals(Uri.UriSchemeHttp, StringComparison.OrdinalIgnoreCase) ||
@@ -43,7 +43,7 @@ internal static class UrlHelper
     internal static bool IsOpenableFrom(string? url, string? fromUrl)
     {
         // If fromUrl is null or external, an internal target is refused.
-        return IsDownloadable(url)
+        return IsWebAddress(url)
             || (InternalPageRouter.IsInternal(url) && InternalPageRouter.IsInternal(fromUrl));
     }
 
@@ -59,7 +59,7 @@ internal static class UrlHelper
 
         // An http(s) address is returned as it was typed, untrimmed of nothing further, without
         // any file checks.
-        if (IsDownloadable(value))
+        if (IsWebAddress(value))
         {
             return value;
         }

@@ -647,7 +647,7 @@ namespace eldeDor.InternalPages
 
                 default:
                     // Retry only where the address can be downloaded again.
-                    if (UrlHelper.IsDownloadable(d.Url))
+                    if (UrlHelper.IsWebAddress(d.Url))
                         DownloadAct(sb, "retry", d.Id, App.Locale.T("Retry"), App.Locale.T("Fetch this file again from the start"));
                     DownloadAct(sb, "remove", d.Id, App.Locale.T("Remove"), App.Locale.T("Forget this row"));
                     break;

@@ -49,7 +49,7 @@ internal sealed class AppContextMenuHandler : ContextMenuHandler
             }
 
             model.InsertItemAt(at++, CopyLinkAddress, Locale.T("&Copy link address"));
-            if (UrlHelper.IsDownloadable(link)) model.InsertItemAt(at++, DownloadLinkAs, Locale.T("&Download link as..."));
+            if (UrlHelper.IsWebAddress(link)) model.InsertItemAt(at++, DownloadLinkAs, Locale.T("&Download link as..."));
 
             model.InsertSeparatorAt(at);
         }

@@ -48,8 +48,7 @@ internal sealed class AppRequestHandler : IRequestHandler
     // The origin of the site that asked. Only a web address has one; anything else gives null.
     private static string? WebOrigin(string? url)
     {
-        // IsDownloadable is used here as the test for a web address.
-        if (!UrlHelper.IsDownloadable(url)) return null;
+        if (!UrlHelper.IsWebAddress(url)) return null;
         return UrlHelper.Origin(url!);
     }
 
