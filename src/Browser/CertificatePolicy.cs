@@ -200,10 +200,10 @@ internal static class CertificatePolicy
                 Clear(global);
             }
 
-            IRequestContext? private_ = PrivateSession.Current;
-            if (private_ is not null)
+            IRequestContext? privateContext = PrivateSession.Current;
+            if (privateContext is not null)
             {
-                Clear(private_);
+                Clear(privateContext);
             }
         });
     }

@@ -52,7 +52,7 @@ internal static class PrivateSession
         // Current.
         try
         {
-            ((IDisposable)released).Dispose();
+            released.Dispose();
         }
         catch
         {
