@@ -779,7 +779,7 @@ internal sealed class ConsoleWindow : Ui.BorderlessForm
     private string Refusal(HostError e) => e.Code switch
     {
         "bad-url" => Locale.T("Only http, https and about:blank addresses can be opened."),
-        "bad-request" => Locale.T("A label can be at most {count} characters.", ("count", 100)),
+        "bad-request" => Locale.T("A label can be at most {count} characters.", ("count", OpenRequest.MaxLabel)),
         "cap" => Locale.T("{max} instances are open, the most this host allows.", ("max", _fleet.Max)),
         "no-instance" => Locale.T("That instance has already closed."),
         "shutting-down" => Locale.T("The host is stopping."),
