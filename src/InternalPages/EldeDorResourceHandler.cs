@@ -248,7 +248,7 @@ internal sealed class EldeDorResourceHandler : ResourceHandler
                     {
                         // Unticking the box with copies already on disk asks first instead of dropping them
                         var keep = q.ContainsKey("archive");
-                        confirm = !keep && s.ArchiveOldVersions && VersionArchive.Contents().Item1 > 0;
+                        confirm = !keep && s.ArchiveOldVersions && VersionArchive.Contents().Count > 0;
                         s.ArchiveOldVersions = keep | confirm;
                         break;
                     }

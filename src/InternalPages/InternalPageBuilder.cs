@@ -333,7 +333,7 @@ namespace eldeDor.InternalPages
             Field(sb, "template", App.Locale.T("Custom template"), s.SearchTemplate, App.Locale.T("Used when the engine above is Custom. {q} is replaced with the encoded query."));
             Field(sb, "homepage", App.Locale.T("Homepage"), s.Homepage, App.Locale.T("Where a new window starts: launching eldeDor, Ctrl+N, the tray's New Window, and Alt+Home."));
             Field(sb, "newtab", App.Locale.T("New tab page"), s.NewTabPage, App.Locale.T("Where a new tab starts: Ctrl+T and the + button."));
-            Field(sb, "maxhistory", App.Locale.T("History limit"), s.MaxHistory.ToString(), App.Locale.T("How many entries to keep, and how many the History page lists. Up to {max}; 0 keeps no history at all.", ("max", 100000)));
+            Field(sb, "maxhistory", App.Locale.T("History limit"), s.MaxHistory.ToString(), App.Locale.T("How many entries to keep, and how many the History page lists. Up to {max}; 0 keeps no history at all.", ("max", AppSettings.MaxHistoryLimit)));
             sb.Append("</div>");
 
             sb.Append("<h2>").Append(Enc(App.Locale.T("Colors"))).Append("</h2><div class=\"grid\">");
