@@ -640,12 +640,12 @@ internal static class PasswordStore
             throw new PasswordsException(() => T("Sign in again to do that."));
     }
 
-    /// <summary>A new master password needs at least ten characters.</summary>
+    /// <summary>A new master password needs at least <see cref="PasswordEntry.MinMasterPassword"/> characters.</summary>
     private static void CheckNewPassword(string next)
     {
-        // The limit is ten characters, counted in UTF-16 code units.
-        if (next.Length < 10)
-            throw new PasswordsException(() => N("A master password needs at least {count} characters.", 10));
+        // The limit is counted in UTF-16 code units.
+        if (next.Length < PasswordEntry.MinMasterPassword)
+            throw new PasswordsException(() => N("A master password needs at least {count} characters.", PasswordEntry.MinMasterPassword));
     }
 
     private static Func<string> UnsyncedLine()
@@ -969,16 +969,16 @@ internal static class PasswordStore
     {
         lock (ViewLock)
         {
-            var v = _vault;
-            _state = v is null ? (_file.User is null ? PasswordsState.SignedOut : PasswordsState.Locked) : PasswordsState.Unlocked;
+            var vault = _vault;
+            _state = vault is null ? (_file.User is null ? PasswordsState.SignedOut : PasswordsState.Locked) : PasswordsState.Unlocked;
             // Items deleted here but not yet pushed are hidden, while dirty edits stay visible
             // with their flag. Data is cloned so the page never holds an object that a sync may
             // change.
-            _view = v is null ? Array.Empty<PasswordView>() : v.Items.Values
+            _view = vault is null ? Array.Empty<PasswordView>() : vault.Items.Values
                 .Where(i => !i.Dirty || !i.Deleted)
                 .Select(i => new PasswordView(i.Uuid, i.Data?.DeepClone() as JsonObject, i.Dirty))
                 .OrderBy(v => PasswordEntry.Name(v.Data), StringComparer.CurrentCultureIgnoreCase).ToList();
-            _unsynced = v?.DirtyItems.Count() ?? 0;
+            _unsynced = vault?.DirtyItems.Count() ?? 0;
         }
         // Changed is raised outside ViewLock, so a handler that reads the properties above cannot
         // deadlock.
