@@ -161,7 +161,7 @@ internal sealed class PmVault : IDisposable
     /// endpoint takes: changing the password with the old one, the reset
     /// rekey, and starting over with a new vault.
     /// </summary>
-    internal static async Task<(PmKeys keys, JsonObject @params)> NewKeyParams(string password, int iterations, CancellationToken ct = default)
+    internal static async Task<(PmKeys Keys, JsonObject Body)> NewKeyParams(string password, int iterations, CancellationToken ct = default)
     {
         // A fresh salt on every call, so a new password never reuses the previous derivation.
         var salt = PmCrypto.NewSalt();
