@@ -267,7 +267,7 @@ internal static partial class BookmarkStore {
     }
 
     /// <summary>The position of a node inside its own folder, for graying out arrows at either end of the list.</summary>
-    internal static (int Index, int Of) PositionOf(string id) {
+    internal static (int Index, int Count) PositionOf(string id) {
         lock (Gate) {
             var node = Locate(Data.Root, id);
             if (node == null) return (-1, 0);
