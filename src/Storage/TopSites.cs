@@ -71,7 +71,7 @@ internal static class TopSites
         return result;
     }
 
-    /// <summary>USER CHOICE: pin a site to the front.</summary>
+    /// <summary>Pin a site to the front.</summary>
     internal static void Pin(string? site)
     {
         var key = Normalise(site);
@@ -97,7 +97,7 @@ internal static class TopSites
     }
 
     /// <summary>
-    /// USER CHOICE: hide a site from the dashboard.
+    /// Hide a site from the dashboard.
     /// </summary>
     internal static void Ignore(string? site)
     {
@@ -108,7 +108,7 @@ internal static class TopSites
         Vault.Current.FlushNow();
     }
 
-    /// <summary>USER CHOICE: show the hidden sites again.</summary>
+    /// <summary>Show the hidden sites again.</summary>
     internal static void RestoreIgnored()
     {
         Vault.Current.RestoreIgnoredSites();
