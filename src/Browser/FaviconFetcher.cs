@@ -177,7 +177,7 @@ internal static class FaviconFetcher
 
             // Favicons are untrusted input of any size. A site serving an
             // endless or huge response must not be buffered whole.
-            if (_body.Length + data.Length > 64 * 1024)
+            if (_body.Length + data.Length > FaviconStore.MaxBytes)
             {
                 _tooBig = true;
                 _body.SetLength(0);
