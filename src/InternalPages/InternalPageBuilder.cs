@@ -740,7 +740,7 @@ namespace eldeDor.InternalPages
                 .Append(Enc(App.Locale.N("{count} bookmarks", marks)))
                 .Append(folders == 0 ? "" : " · " + Enc(App.Locale.N("{count} folders", folders)))
                 .Append("</span>");
-            Bookmark(sb, "new", "root", App.Locale.T("New folder"), App.Locale.T("Make a folder at the top level, on the bar itself"));
+            Bookmark(sb, "new", BookmarkStore.RootId, App.Locale.T("New folder"), App.Locale.T("Make a folder at the top level, on the bar itself"));
             sb.Append("</div>");
 
             return Render("eldeDor://bookmarks", App.Locale.T("Bookmarks"), "bookmarks", sb.ToString());
