@@ -30,7 +30,7 @@ internal sealed class BookmarkData
     /// <summary>
     /// A fresh save always starts with a root folder.
     /// </summary>
-    public BookmarkNode Root { get; set; } = new() { Id = "root", Title = "Bookmarks" };
+    public BookmarkNode Root { get; set; } = new() { Id = BookmarkStore.RootId, Title = "Bookmarks" };
     /// <summary>
     /// Null when no folder has been picked yet.
     /// </summary>
