@@ -71,8 +71,9 @@ internal class BorderlessForm : Form
 	void ApplyRoundedCorners()
 	{
 		// Square corners go with no resizing, rounded ones with a window that can resize.
-		int corners = _edges == Edges.None ? DwmCornerSquare : DwmCornerRound; try { DwmSetWindowAttribute(Handle, DwmWindowCornerPreference, ref corners, sizeof(int));
-		} catch (DllNotFoundException) { }
+		int corners = _edges == Edges.None ? DwmCornerSquare : DwmCornerRound;
+		try { DwmSetWindowAttribute(Handle, DwmWindowCornerPreference, ref corners, sizeof(int)); }
+		catch (DllNotFoundException) { }
 		catch (EntryPointNotFoundException) { }
 	}
 
@@ -109,10 +110,16 @@ internal class BorderlessForm : Form
 			// A maximized window with no caption overhangs the screen by its sizing frame plus
 			// padded border; padding by the same amounts keeps the content on screen.
 			// Without user32 (X11) a maximized window does not overhang the screen, so nothing is padded.
-			uint dpi = (uint)Dpi.Px(this, 96); int padded = 0, x = 0, y = 0;
-			try { padded = GetSystemMetricsForDpi(SM_CXPADDEDBORDER, dpi);
-			x = GetSystemMetricsForDpi(SM_CXSIZEFRAME, dpi) + padded; y = GetSystemMetricsForDpi(SM_CYSIZEFRAME, dpi) + padded; }
-			catch (DllNotFoundException) { } catch (EntryPointNotFoundException) { }
+			uint dpi = (uint)Dpi.Px(this, 96);
+			int padded = 0, x = 0, y = 0;
+			try
+			{
+				padded = GetSystemMetricsForDpi(SM_CXPADDEDBORDER, dpi);
+				x = GetSystemMetricsForDpi(SM_CXSIZEFRAME, dpi) + padded;
+				y = GetSystemMetricsForDpi(SM_CYSIZEFRAME, dpi) + padded;
+			}
+			catch (DllNotFoundException) { }
+			catch (EntryPointNotFoundException) { }
 			Padding = new Padding(x, y, x, y);
 		}
 		else Padding = new Padding(FrameBorder);
