@@ -81,8 +81,8 @@ namespace eldeDor.Ui
 
             // Example: a 600-pixel shorter side gives 585. With a 32-pixel icon the factor is 18
             // and the side is 576. Whole multiples keep the enlarged pixels even.
-            int longSide = (int)(Math.Min(ClientSize.Width, ClientSize.Height) * Fraction);
-            int factor = longSide / Mark.Width;
+            int room = (int)(Math.Min(ClientSize.Width, ClientSize.Height) * Fraction);
+            int factor = room / Mark.Width;
             // Nothing is drawn when the space is smaller than the icon.
             if (factor < 1) return;
 
