@@ -1,4 +1,3 @@
-using System.Runtime.Versioning;
 using eldeDor.Browser;
 using eldeDor.Storage;
 
