@@ -243,7 +243,7 @@ internal sealed class PasswordsPane : UserControl
     /// </summary>
     private void ApplySizes()
     {
-        _sizes.RemoveAll(s => s.Item1.IsDisposed);
+        _sizes.RemoveAll(s => s.Owner.IsDisposed);
         foreach (var (_, apply) in _sizes.ToList())
         {
             apply();
@@ -270,8 +270,8 @@ internal sealed class PasswordsPane : UserControl
         apply();
     }
 
-    private readonly List<(Control, Action)> _sizes = new();
-    private readonly List<(Control, Action)> _texts = new();
+    private readonly List<(Control Owner, Action Apply)> _sizes = new();
+    private readonly List<(Control Owner, Action Apply)> _texts = new();
 
     /// <summary>
     /// Where the pane puts the caret when it is shown: the login or password
@@ -1576,8 +1576,8 @@ internal sealed class PasswordsPane : UserControl
             page.Controls.Remove(old);
             old.Dispose();
         }
-        _sizes.RemoveAll(s => s.Item1.IsDisposed);
-        _texts.RemoveAll(t => t.Item1.IsDisposed);
+        _sizes.RemoveAll(s => s.Owner.IsDisposed);
+        _texts.RemoveAll(t => t.Owner.IsDisposed);
 
         page.Controls.Add(BackHeading(() => T("Signed-in devices"), () => ShowSub(null)));
         if (devices == null)
@@ -1850,7 +1850,7 @@ internal sealed class PasswordsPane : UserControl
         {
             return;
         }
-        _texts.RemoveAll(t => t.Item1.IsDisposed);
+        _texts.RemoveAll(t => t.Owner.IsDisposed);
         foreach (var (_, apply) in _texts.ToList())
         {
             apply();
