@@ -135,8 +135,8 @@ internal sealed partial class MainWindow : BorderlessForm, ITabHost
         // default.
         try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 
-        // The divider resizes the passwords host, and the clamp stops it being dragged below 280
-        // logical pixels or so wide that the page is squeezed out.
+        // The divider resizes the passwords host, and the clamp stops it being dragged below its
+        // MinWidth in logical pixels or so wide that the page is squeezed out.
         _passwordsDivider = new PaneDivider(_passwordsHost, ClampPasswordsWidth) { Visible = false };
         // Stored as logical pixels, so a width dragged at one dpi reopens at the same apparent
         // size at another.
@@ -611,11 +611,11 @@ internal sealed partial class MainWindow : BorderlessForm, ITabHost
         Active?.Control.Focus();
     }
 
-    // What it may be: 280 at least, and never so wide that the page beside it vanishes - 240 for the
-    // page, 5 for the seam between them.
+    // What it may be: the pane's MinWidth at least, and never so wide that the page beside it
+    // vanishes - PageMinWidth for the page, the divider's Thickness for the seam between them.
     private int ClampPasswordsWidth(int width) =>
-        Math.Clamp(width, Dpi.Px(this, 280),
-            Math.Max(Dpi.Px(this, 280), DisplayRectangle.Width - Dpi.Px(this, 5) - PageMinWidth));
+        Math.Clamp(width, Dpi.Px(this, PasswordsPane.MinWidth),
+            Math.Max(Dpi.Px(this, PasswordsPane.MinWidth), DisplayRectangle.Width - Dpi.Px(this, PaneDivider.Thickness) - PageMinWidth));
 
     private void OpenInternalPage(string url, string host)
     {

@@ -17,7 +17,7 @@ internal sealed class PasswordsPane : UserControl
 {
     // The narrowest width the pane can be, and a comfortable default.
     internal const int MinWidth = 280;
-    internal static int LastWidth { get; set; } = 380;
+    internal static int LastWidth { get; set; } = DefaultWidth;
     internal const int DefaultWidth = 380;
 
     private const int NoticeButton = 84;
