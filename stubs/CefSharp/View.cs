@@ -223,7 +223,7 @@ namespace CefSharp.Internals
         void IEngineView.Closed() { }
         void IEngineView.DocumentChanged() => OnUi(Relayout);
 
-        private void OnUi(Action action)
+        protected void OnUi(Action action)
         {
             if (IsDisposed) return;
             // Text is measured on the window's thread: the drawing library is not safe across threads.
@@ -449,9 +449,10 @@ namespace CefSharp.WinForms
     {
         private IRequestContext _context;
 
+        /// <summary>As with the real control, the browser is created once the code that made the control has set it up.</summary>
         public ChromiumWebBrowser(string address = "about:blank")
         {
-            Cef.Post(() => Start(new Engine(this, _context, false), address));
+            OnUi(() => Cef.Post(() => Start(new Engine(this, _context, false), address)));
         }
 
         public IRequestContext RequestContext
