@@ -390,15 +390,7 @@ internal sealed class PasswordsPane : UserControl
         _title.Font = Dpi.Scaled(_title, new Font(Font.FontFamily, 12f, FontStyle.Bold));
         Worded(_title, () => _title.Text = T("Passwords"));
 
-        Sized(_header, () =>
-        {
-            _header.Size = new Size(Width, Dpi.Px(this, 48));
-            _title.Location = new Point(Pad, Dpi.Px(this, 12));
-            var top = Dpi.Px(this, 10);
-            _closeButton.Location = new Point(_header.Width - Pad / 2 - _closeButton.Width, top);
-            _moreButton.Location = new Point(_closeButton.Left - Gap - _moreButton.Width, top);
-            _lockButton.Location = new Point(_moreButton.Left - Gap - _lockButton.Width, top);
-        });
+        Sized(_header, PlaceHeader);
         _lockButton.Anchor = _moreButton.Anchor = _closeButton.Anchor = AnchorStyles.Top | AnchorStyles.Right;
 
         _closeButton.Click += (_, _) => BeginInvoke(_close);
@@ -411,6 +403,16 @@ internal sealed class PasswordsPane : UserControl
         _moreMenu.Opening += (_, _) => BuildMoreMenu();
 
         _header.Controls.AddRange(new Control[] { _title, _lockButton, _moreButton, _closeButton });
+    }
+
+    private void PlaceHeader()
+    {
+        _header.Size = new Size(Width, Dpi.Px(this, 48));
+        _title.Location = new Point(Pad, Dpi.Px(this, 12));
+        var top = Dpi.Px(this, 10);
+        _closeButton.Location = new Point(_header.Width - Pad / 2 - _closeButton.Width, top);
+        _moreButton.Location = new Point(_closeButton.Left - Gap - _moreButton.Width, top);
+        _lockButton.Location = new Point(_moreButton.Left - Gap - _lockButton.Width, top);
     }
 
     // Rebuilt on every open so the items that only make sense in one state
@@ -746,6 +748,9 @@ internal sealed class PasswordsPane : UserControl
         // Lock is offered only from the list, so it cannot discard an entry being read or edited.
         _lockButton.Visible = page == _listPage;
         _moreButton.Visible = state == PasswordsState.Unlocked;
+        // Mono leaves hidden anchored controls where they were when the pane was resized, so the
+        // buttons are placed again for the pane's width, as the notice bar is.
+        PlaceHeader();
 
         var user = PasswordStore.User ?? "";
         var host = PasswordStore.Host;

@@ -9,7 +9,7 @@ internal static class PasswordMapServer
 {
     internal static readonly int Port = FreePort();
     internal static string Api => $"http://127.0.0.1:{Port}/api/v1";
-    internal static readonly string[] Accounts = ["newbie", "offline", "conflict", "changer", "leaver", "devices", "hasty"];
+    internal static readonly string[] Accounts = ["newbie", "offline", "conflict", "changer", "leaver", "devices", "hasty", "narrow"];
     internal const string ResetPassword = "set-by-the-website";
     private static Process? _server;
 

@@ -2,6 +2,7 @@ using System.Net;
 using System.Reflection;
 using eldeDor.App;
 using eldeDor.Browser;
+using eldeDor.Passwords;
 using eldeDor.Storage;
 using eldeDor.Ui;
 using static eldeDor.Tests.TestProfile;
@@ -436,7 +437,22 @@ public class WindowTests : IDisposable
         Assert.True(pane.Parent!.Visible);
         Find<Button>(pane, b => b.Text == "✕").PerformClick();
         WaitFor(() => pane.IsDisposed);
+
+        // Opened at its narrowest while locked, then unlocked: ⋮ and Lock stand left of ✕, inside the pane.
+        PasswordMapServer.EnsureRunning();
+        Done(PasswordStore.SignOut());
+        Done(PasswordStore.Recover(PasswordStore.DefaultService, "narrow", false, PasswordMapServer.ResetPassword, null, "master of narrow"));
+        Done(PasswordStore.Lock());
+        PasswordsPane.LastWidth = PasswordsPane.MinWidth;
+        Window.ShowPasswords();
+        pane = Find<PasswordsPane>(Window, _ => true);
+        Done(PasswordStore.Unlock("master of narrow"));
+        var (close, more, lockButton) = (Find<Button>(pane, b => b.Text == "✕"), Find<Button>(pane, b => b.Text == "⋮"), Find<Button>(pane, b => b.Text == "Lock"));
+        WaitFor(() => lockButton.Visible);
+        Assert.True(more.Right <= close.Left && lockButton.Right <= more.Left && lockButton.Left >= 0, $"{lockButton.Bounds} {more.Bounds} {close.Bounds}");
     }
+
+    private static void Done(Task task) => WaitFor(() => task.IsCompleted);
 
     [Fact]
     public void TheCertificateWarningCancelsAndProceeds()
